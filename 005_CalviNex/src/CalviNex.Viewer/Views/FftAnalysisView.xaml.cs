@@ -1,0 +1,5 @@
+namespace CalviNex.Viewer.Views;
+
+public partial class FftAnalysisView
+{
+}
