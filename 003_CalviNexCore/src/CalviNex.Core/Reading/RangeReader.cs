@@ -49,7 +49,7 @@ public sealed class LogCatalog
             try
             {
                 long len = new FileInfo(path).Length;
-                if (len < AvrecHeader.HeaderBytes) continue;
+                if (len < AvrecHeader.Size) continue;
                 var h = AvrecHeader.ReadFile(path);
                 long rows = h.RowCount(len);
                 if (rows == 0) continue;
@@ -108,7 +108,7 @@ internal sealed class AvrecReader : IDisposable
 
     /// <summary>Copy rows [firstRow, firstRow+count) layout-major into dest[].</summary>
     public void ReadRows(long firstRow, int count, double[] dest)
-        => _view.ReadArray(AvrecHeader.HeaderBytes + firstRow * _rowBytes, dest, 0, count * Header.Columns);
+        => _view.ReadArray(AvrecHeader.Size + firstRow * _rowBytes, dest, 0, count * Header.Columns);
 
     public void Dispose() { _view.Dispose(); _map.Dispose(); }
 }
@@ -134,7 +134,7 @@ internal sealed class AvsumReader : IDisposable
         ChannelCount = header.ChannelCount;
         Records = records;
         _recordBytes = header.RecordBytes;
-        long validLength = AvsumHeader.HeaderBytes + records * _recordBytes;
+        long validLength = AvsumHeader.Size + records * _recordBytes;
         _map = MemoryMappedFile.CreateFromFile(
             stream, null, stream.Length, MemoryMappedFileAccess.Read, HandleInheritability.None, false);
         _view = _map.CreateViewAccessor(0, validLength, MemoryMappedFileAccess.Read);
@@ -146,12 +146,12 @@ internal sealed class AvsumReader : IDisposable
         string sum = ZaltevexFileNames.SummaryPathFor(recordPath);
         try
         {
-            if (!File.Exists(sum) || new FileInfo(sum).Length <= AvsumHeader.HeaderBytes) return null;
+            if (!File.Exists(sum) || new FileInfo(sum).Length <= AvsumHeader.Size) return null;
             var h = AvsumHeader.ReadFile(sum);
             if (h.SessionId != record.SessionId || h.FileSequence != record.FileSequence
                 || h.ChannelCount != record.ChannelCount || h.RowsPerRecord < 1) return null;
             var stream = new FileStream(sum, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            long safeRecords = (stream.Length - AvsumHeader.HeaderBytes) / h.RecordBytes;
+            long safeRecords = (stream.Length - AvsumHeader.Size) / h.RecordBytes;
             if (safeRecords <= 0) { stream.Dispose(); return null; }
             return new AvsumReader(stream, h, safeRecords);
         }
@@ -160,7 +160,7 @@ internal sealed class AvsumReader : IDisposable
 
     /// <summary>Copy records [first, first+count), layout-major [ch][Min|Avg|Max] doubles, into dest[].</summary>
     public void ReadRecords(long first, int count, double[] dest)
-        => _view.ReadArray(AvsumHeader.HeaderBytes + first * _recordBytes, dest, 0, count * ChannelCount * 3);
+        => _view.ReadArray(AvsumHeader.Size + first * _recordBytes, dest, 0, count * ChannelCount * 3);
 
     public void Dispose() { _view.Dispose(); _map.Dispose(); }
 }
