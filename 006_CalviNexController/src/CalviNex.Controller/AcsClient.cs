@@ -16,7 +16,7 @@ namespace CalviNex.Controller
     {
         public const int MaxDcRows = 24;
 
-        private SPiiPlusNET.Api _api;
+        private Api _api;
 
         public bool IsConnected
         {
@@ -37,7 +37,7 @@ namespace CalviNex.Controller
         {
             Close();
 
-            var api = new SPiiPlusNET.Api();
+            var api = new Api();
             if (type == AcsConnectionType.Simulator)
             {
                 api.OpenCommSimulator();
@@ -71,7 +71,7 @@ namespace CalviNex.Controller
 
         public void Dispose() => Close();
 
-        private SPiiPlusNET.Api A =>
+        private Api A =>
             _api ?? throw new InvalidOperationException("Not connected to the controller.");
 
         public string Query(string command) =>
@@ -213,6 +213,35 @@ namespace CalviNex.Controller
             {
                 dest[offset + i] = Convert.ToDouble(arr.GetValue(i), CultureInfo.InvariantCulture);
             }
+        }
+
+        // Rows 0..rows-1 of columns from..to as [row, column - from]; row 0 is TIME.
+        public double[,] ReadColumns(string array, int rows, int from, int to)
+        {
+            int cols = to - from + 1;
+            object result = A.ReadVariableAsMatrix(
+                array, ProgramBuffer.ACSC_NONE, 0, rows - 1, from, to);
+
+            if (result is double[,] doubles && doubles.GetLength(0) == rows && doubles.GetLength(1) == cols)
+            {
+                return doubles;
+            }
+            Array arr = result as Array;
+            if (arr == null || arr.Rank != 2 || arr.GetLength(0) != rows || arr.GetLength(1) != cols)
+            {
+                throw new InvalidOperationException(
+                    "Unexpected matrix " + (result == null ? "null" : result.GetType().Name) +
+                    ", expected " + rows + "x" + cols + ".");
+            }
+            var m = new double[rows, cols];
+            for (int r = 0; r < rows; r++)
+            {
+                for (int c = 0; c < cols; c++)
+                {
+                    m[r, c] = Convert.ToDouble(arr.GetValue(r, c), CultureInfo.InvariantCulture);
+                }
+            }
+            return m;
         }
 
         public static bool IsCommunicationError(Exception ex)
