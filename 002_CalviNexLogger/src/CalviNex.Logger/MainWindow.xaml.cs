@@ -381,7 +381,7 @@ namespace CalviNex.Logger
                 get
                 {
                     if (Entry.Level == LogLevel.Error) return StatusPalette.ErrorBrush;
-                    if (Entry.Level == LogLevel.Warning) return StatusPalette.BusyBrush;
+                    if (Entry.Level == LogLevel.Warn) return StatusPalette.BusyBrush;
                     return StatusPalette.IdleBrush;
                 }
             }

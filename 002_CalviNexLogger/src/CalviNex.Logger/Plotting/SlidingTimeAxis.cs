@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using DevExpress.Xpf.Charts;
+using Range = DevExpress.Xpf.Charts.Range;
 
 namespace CalviNex.Logger.Plotting
 {

@@ -67,7 +67,7 @@ namespace CalviNex.Logger.Services
             if (Find(controllerIp, out index) == null)
             {
                 var none = new NicInfo { ControllerIp = controllerIp };
-                none.Findings.Add(new NicFinding(DiagLevel.Error,
+                none.Findings.Add(new NicFinding(DiagLevel.Risk,
                     Loc.Format("Net_Find_NoNic", controllerIp)));
                 return none;
             }
@@ -88,7 +88,7 @@ namespace CalviNex.Logger.Services
                 .FirstOrDefault(n => IndexOf(n) == interfaceIndex);
             if (nic == null)
             {
-                info.Findings.Add(new NicFinding(DiagLevel.Error, Loc.Format("Net_Find_NoNic", controllerIp)));
+                info.Findings.Add(new NicFinding(DiagLevel.Risk, Loc.Format("Net_Find_NoNic", controllerIp)));
                 return info;
             }
 
@@ -247,55 +247,55 @@ namespace CalviNex.Logger.Services
         {
             List<NicFinding> f = info.Findings;
 
-            if (info.Simulator) f.Add(new NicFinding(DiagLevel.Info, Loc.Str("Net_Find_Simulator")));
+            if (info.Simulator) f.Add(new NicFinding(DiagLevel.Note, Loc.Str("Net_Find_Simulator")));
             else if (!info.IsRoute)
-                f.Add(new NicFinding(DiagLevel.Info, Loc.Format("Net_Find_NotRoute", info.ControllerIp)));
+                f.Add(new NicFinding(DiagLevel.Note, Loc.Format("Net_Find_NotRoute", info.ControllerIp)));
 
             // 링크가 Up이 아니면 더 판정하지 않는다. 제어기 경로면 오류, 아니면 정보.
             if (info.Status != OperationalStatus.Up)
             {
-                f.Add(new NicFinding(info.IsRoute ? DiagLevel.Error : DiagLevel.Info,
+                f.Add(new NicFinding(info.IsRoute ? DiagLevel.Risk : DiagLevel.Note,
                     Loc.Format("Net_Find_LinkDown", info.Status)));
                 return;
             }
             if (info.FullDuplex == false)
-                f.Add(new NicFinding(DiagLevel.Error, Loc.Str("Net_Find_HalfDuplex")));
+                f.Add(new NicFinding(DiagLevel.Risk, Loc.Str("Net_Find_HalfDuplex")));
             else if (info.FullDuplex == null)
-                f.Add(new NicFinding(DiagLevel.Info, Loc.Str("Net_Find_DuplexUnknown")));
+                f.Add(new NicFinding(DiagLevel.Note, Loc.Str("Net_Find_DuplexUnknown")));
 
             // Speed는 Up일 때만 나온다.
             if (info.SpeedBps > 0 && info.SpeedBps <= 10000000)
-                f.Add(new NicFinding(DiagLevel.Error, Loc.Format("Net_Find_Speed10", SpeedText(info.SpeedBps))));
+                f.Add(new NicFinding(DiagLevel.Risk, Loc.Format("Net_Find_Speed10", SpeedText(info.SpeedBps))));
             else if (info.MaxSpeedBps != null && info.SpeedBps > 0 && info.SpeedBps < info.MaxSpeedBps)
-                f.Add(new NicFinding(DiagLevel.Warning, Loc.Format("Net_Find_SpeedBelowMax",
+                f.Add(new NicFinding(DiagLevel.Caution, Loc.Format("Net_Find_SpeedBelowMax",
                     SpeedText(info.SpeedBps), SpeedText(info.MaxSpeedBps.Value))));
 
             // SpeedDuplex가 Auto가 아니면 강제 속도로 통신하는 중(반이중 강제는 오류)
             NicSetting sp = Setting(info, "*SpeedDuplex");
             if (sp != null && IsOn(sp))
-                f.Add(new NicFinding(HalfDuplexValues.Contains(sp.RegistryValue.Trim()) ? DiagLevel.Error : DiagLevel.Info,
+                f.Add(new NicFinding(HalfDuplexValues.Contains(sp.RegistryValue.Trim()) ? DiagLevel.Risk : DiagLevel.Note,
                     Loc.Format("Net_Find_SpeedForced", sp.DisplayValue)));
 
             // NIC 권장 설정
             if (IsOn(Setting(info, "*InterruptModeration")))
-                f.Add(new NicFinding(DiagLevel.Warning, Loc.Str("Net_Find_InterruptModeration")));
+                f.Add(new NicFinding(DiagLevel.Caution, Loc.Str("Net_Find_InterruptModeration")));
 
             NicSetting eee = Setting(info, EeeKeywords);
             if (eee == null)
                 eee = info.Settings.FirstOrDefault(s => (s.DisplayName ?? "").IndexOf("Energy Efficient", StringComparison.OrdinalIgnoreCase) >= 0
                                                      || (s.DisplayName ?? "").IndexOf("Green Ethernet", StringComparison.OrdinalIgnoreCase) >= 0);
-            if (IsOn(eee)) f.Add(new NicFinding(DiagLevel.Warning, Loc.Format("Net_Find_Eee", eee.DisplayName)));
+            if (IsOn(eee)) f.Add(new NicFinding(DiagLevel.Caution, Loc.Format("Net_Find_Eee", eee.DisplayName)));
 
             foreach (NicSetting s in info.Settings.Where(s => PowerSaveKeywords.Any(k => string.Equals(s.Keyword, k, StringComparison.OrdinalIgnoreCase))))
             {
-                if (IsOn(s)) f.Add(new NicFinding(DiagLevel.Info, Loc.Format("Net_Find_PowerSaving", s.DisplayName, s.DisplayValue)));
+                if (IsOn(s)) f.Add(new NicFinding(DiagLevel.Note, Loc.Format("Net_Find_PowerSaving", s.DisplayName, s.DisplayValue)));
             }
 
             if (info.WmiError != null)
-                f.Add(new NicFinding(DiagLevel.Info, Loc.Format("Net_Find_WmiFailed", info.WmiError)));
+                f.Add(new NicFinding(DiagLevel.Note, Loc.Format("Net_Find_WmiFailed", info.WmiError)));
 
             // 경고 이상이 없으면 정상 finding을 넣고, 심각한 것부터 정렬한다.
-            if (!f.Any(x => x.Level >= DiagLevel.Warning))
+            if (!f.Any(x => x.Level >= DiagLevel.Caution))
                 f.Insert(0, new NicFinding(DiagLevel.Ok, Loc.Format("Net_Find_LinkOk", SpeedText(info.SpeedBps))));
 
             f.Sort((a, b) => b.Level.CompareTo(a.Level));
@@ -326,13 +326,13 @@ namespace CalviNex.Logger.Services
 
             if (has(new[] { "*SpeedDuplex" }))
                 return !IsOn(s) ? DiagLevel.Ok
-                     : HalfDuplexValues.Contains(s.RegistryValue.Trim()) ? DiagLevel.Error
-                     : DiagLevel.Info;
+                     : HalfDuplexValues.Contains(s.RegistryValue.Trim()) ? DiagLevel.Risk
+                     : DiagLevel.Note;
             if (has(new[] { "*InterruptModeration" }) || has(EeeKeywords))
-                return IsOn(s) ? DiagLevel.Warning : DiagLevel.Ok;
+                return IsOn(s) ? DiagLevel.Caution : DiagLevel.Ok;
             if (has(PowerSaveKeywords))
-                return IsOn(s) ? DiagLevel.Info : DiagLevel.Ok;
-            return DiagLevel.Info;               // 그 밖의 주요 설정은 판단하지 않는다
+                return IsOn(s) ? DiagLevel.Note : DiagLevel.Ok;
+            return DiagLevel.Note;               // 그 밖의 주요 설정은 판단하지 않는다
         }
 
         /// <summary>권장값 문구의 키. 권장값이 없으면 null.</summary>

@@ -15,8 +15,10 @@ using CalviNex.Core.Diagnostics;
 using CalviNex.Core.Logging;
 using CalviNex.Logger.Controls;
 using CalviNex.Logger.Engine;
+using CalviNex.Logger.Plotting;
 using CalviNex.Logger.Services;
 using DevExpress.Xpf.Charts;
+using Range = DevExpress.Xpf.Charts.Range;
 using UI.ViewKit;
 
 namespace CalviNex.Logger.Views

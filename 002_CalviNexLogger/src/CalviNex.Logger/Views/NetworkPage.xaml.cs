@@ -5,6 +5,7 @@ using CalviNex.Logger.Diagnostics;
 using CalviNex.Logger.Engine;
 using CalviNex.Logger.Services;
 using DevExpress.Xpf.Charts;
+using Range = DevExpress.Xpf.Charts.Range;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Dialogs;
 using DevExpress.Xpf.Editors;

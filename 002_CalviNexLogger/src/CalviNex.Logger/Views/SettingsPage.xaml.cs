@@ -482,7 +482,7 @@ namespace CalviNex.Logger.Views
         /// <summary>이 창에서 고친 연결로만 이어 본다 — 디스크에서 다시 읽지도, 실행 중인 쪽을 건드리지도 않는다</summary>
         private Func<AcsClient> Connector()
         {
-            var type = IsEthernet ? AcsConnectionType.Ethernet : AcsConnectionType.Serial;
+            var type = IsEthernet ? AcsConnectionType.Ethernet : AcsConnectionType.Simulator;
             string ip = Convert.ToString(controllerIp.EditValue).Trim();
             int port = Convert.ToInt32(controllerPort.EditValue);
 

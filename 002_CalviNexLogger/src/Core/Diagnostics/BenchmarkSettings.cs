@@ -26,7 +26,7 @@ namespace CalviNex.Logger.Diagnostics
         {
             return new BenchmarkSettings
             {
-                Type = cfg.IsSimulator ? AcsConnectionType.Simulator : AcsConnectionType.Network,
+                Type = cfg.IsSimulator ? AcsConnectionType.Simulator : AcsConnectionType.Ethernet,
                 Ip = cfg.ControllerIp, Port = cfg.ControllerPort, PeriodMs = cfg.EffectivePeriodMs,
                 DcVariables = cfg.DcVariables().ToList(), PollIntervalMs = cfg.PollIntervalMs, DataFolder = cfg.DataFolder,
             };

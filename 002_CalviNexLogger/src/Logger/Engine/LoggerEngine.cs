@@ -268,7 +268,7 @@ namespace CalviNex.Logger.Engine
                     if (!_acs.IsConnected)
                     {
                         SetState(_session != null ? LoggerState.Reconnecting : LoggerState.Connecting);
-                        _acs.Connect(_cfg.IsSimulator ? AcsConnectionType.Simulator : AcsConnectionType.TcpIp,
+                        _acs.Connect(_cfg.IsSimulator ? AcsConnectionType.Simulator : AcsConnectionType.Ethernet,
                             _cfg.ControllerIp, _cfg.ControllerPort);
                         _log.Info(Loc.Format("Log_Connected", ControllerText(_cfg)));
                         reconnectMs = DcCheckMs;

@@ -148,8 +148,8 @@ namespace CalviNex.Logger.Diagnostics
                 }
             }
 
-            r.Model = LinkModel.Fit(r.Sizes, r.TimeRead.P95, pessimistic: true);
-            r.Typical = LinkModel.Fit(r.Sizes, r.TimeRead.P50, pessimistic: false);
+            r.Model = LinkModel.Fit(r.Sizes, r.TimeRead.P95, conservative: true);
+            r.Typical = LinkModel.Fit(r.Sizes, r.TimeRead.P50, conservative: false);
             var measured = r.Polls.FirstOrDefault(poll => poll.IsCurrentInterval);
             double current = measured == null || measured.BufferShort ? double.NaN : measured.Ms.P95;
             r.Current = ThroughputModel.Measured(s.PeriodMs, s.Channels, r.Xarrsize, s.PollIntervalMs, current);

@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using System.Globalization;
 using CalviNex.Core.Logging;
 using CalviNex.Logger.Engine;
+using CalviNex.Logger.Plotting;
 using CalviNex.Logger.Controls;
 using UI.ViewKit;
 using DevExpress.Xpf.Charts;
@@ -287,7 +288,7 @@ namespace CalviNex.Logger.Views {
             for (var i = 0; i < channels.Length; i++) {
                 var ch = channels[i];
                 var size = AsyncLayout.ColumnCount(ch);
-                var line = new AsyncLine { Index = (i + 1).ToString(CultureInfo.InvariantCulture), Variable = AsyncLayout.Label(ch), Unit = ch.Unit, Column = col, Size = size, IsVector = ch.Type == AsyncKind.TextArrayRead };
+                var line = new AsyncLine { Index = (i + 1).ToString(CultureInfo.InvariantCulture), Variable = AsyncLayout.Label(ch), Unit = ch.Unit, Column = col, Size = size, IsVector = ch.Type == AsyncKind.Vector };
                 if (line.IsVector) for (var k = 0; k < size; k++)
                     line.Children.Add(new AsyncLine { Variable = AsyncLayout.Element(ch.Variable, ch.Index1 + k), Unit = ch.Unit, Column = col + k, Size = 1 });
                 _asyncLines.Add(line);
