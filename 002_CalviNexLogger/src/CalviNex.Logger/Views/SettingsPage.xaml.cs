@@ -52,6 +52,21 @@ namespace CalviNex.Logger.Views
         /// <summary>확인이 도는 동안 — 설정 창은 이 값을 보고 닫기를 막는다.</summary>
         public bool IsChecking { get { return _checking; } }
 
+        public SettingsPage()
+        {
+            InitializeComponent();
+            _dc = new ChannelList(channelGrid, channelView);
+            _async = new ChannelList(asyncGrid, asyncView);
+            _dc.Rows.CollectionChanged += OnChannelRowsChanged;
+            _async.Rows.CollectionChanged += OnAsyncRowsChanged;
+            channelView.CellValueChanged += OnChannelCellChanged;
+            asyncView.CellValueChanged += OnAsyncCellChanged;
+            asyncView.ShowingEditor += OnAsyncShowingEditor;
+            _dc.EnableTabDown();
+            _async.EnableTabDown();
+            BuildChoices();
+        }
+
         /// <summary>표에서 고친 칸의 값이 실제로 달라졌는가</summary>
         private static bool ValueChanged(DevExpress.Xpf.Grid.CellValueChangedEventArgs e)
         {
