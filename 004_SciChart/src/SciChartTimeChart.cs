@@ -219,6 +219,10 @@ namespace Chart.SciChartBackend
         {
             ApplyAxisTheme(_rightAxis, theme);
             HideGrid(_rightAxis);
+            if (_cursors != null)
+            {
+                _cursors.ApplyTheme(theme);
+            }
         }
 
         private static void HideGrid(AxisBase axis)

@@ -78,7 +78,7 @@ namespace Chart.SciChartBackend
 
         public bool IsGpu
         {
-            get { return Renderer == ChartRenderer.Gpu || Renderer == ChartRenderer.GpuDirectX11 || Renderer == ChartRenderer.GpuDirectX9; }
+            get { return Renderer == ChartRenderer.GpuAuto || Renderer == ChartRenderer.GpuDirectX11 || Renderer == ChartRenderer.GpuDirectX9; }
         }
 
         public ChartRenderOptions Clone()
