@@ -7,7 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Markup;
 using System.Windows.Media;
-using DevExpress.Xpf.StandIn;
 
 namespace DevExpress.Xpf.Bars
 {
@@ -59,11 +58,7 @@ namespace DevExpress.Xpf.Bars
                 return button;
             }
             var item = Bind(new MenuItem { Icon = Glyph == null ? null : new Image { Source = Glyph, Width = 16, Height = 16 } }, HeaderedItemsControl.HeaderProperty);
-            item.Click += (s, e) =>
-            {
-                if (Walk.Find<Popup>(item) is Popup popup) popup.IsOpen = false;
-                ItemClick?.Invoke(this, new ItemClickEventArgs(this));
-            };
+            item.Click += (s, e) => ItemClick?.Invoke(this, new ItemClickEventArgs(this));
             return item;
         }
     }
@@ -79,12 +74,13 @@ namespace DevExpress.Xpf.Bars
             => Bind(new ContentControl { Margin = new Thickness(6, 2, 6, 2), VerticalAlignment = VerticalAlignment.Center }, ContentControl.ContentProperty);
     }
 
-    /// <summary>A popup listing its items as menu items; ShowPopup raises Opening first and shows nothing when it is cancelled.</summary>
+    /// <summary>
+    /// A menu of its items, shown as a context menu at its Placement/offsets relative to the control given to ShowPopup;
+    /// Opening is raised first and nothing is shown when it is cancelled.
+    /// </summary>
     [ContentProperty("Items")]
     public class PopupMenu : Popup
     {
-        public PopupMenu() { StaysOpen = false; }
-
         public event CancelEventHandler Opening;
 
         public ObservableCollection<BarItem> Items { get; } = new ObservableCollection<BarItem>();
@@ -94,18 +90,9 @@ namespace DevExpress.Xpf.Bars
             var args = new CancelEventArgs();
             Opening?.Invoke(this, args);
             if (args.Cancel) return;
-            var panel = new StackPanel();
-            foreach (var item in Items) panel.Children.Add(item.CreateView(true));
-            Child = new Border
-            {
-                Background = SystemColors.MenuBrush,
-                BorderBrush = SystemColors.ActiveBorderBrush,
-                BorderThickness = new Thickness(1),
-                Padding = new Thickness(2),
-                Child = panel,
-            };
-            PlacementTarget = control;
-            IsOpen = true;
+            var menu = new ContextMenu { PlacementTarget = control, Placement = Placement, HorizontalOffset = HorizontalOffset, VerticalOffset = VerticalOffset };
+            foreach (var item in Items) menu.Items.Add(item.CreateView(true));
+            menu.IsOpen = true;
         }
     }
 

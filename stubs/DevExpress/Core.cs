@@ -76,9 +76,13 @@ namespace DevExpress.Xpf.Core
                 : MessageBox.Show(owner, messageBoxText, caption, button, icon, defaultResult);
     }
 
-    /// <summary>Keeps the theme name and puts the brushes the theme supplies (AccentBrush, Orange) into the application resources.</summary>
+    /// <summary>
+    /// Keeps the theme name and supplies the theme's brushes (AccentBrush, Orange) in a dictionary merged into the
+    /// application resources, so that the application's own resources of the same keys win.
+    /// </summary>
     public static class ApplicationThemeHelper
     {
+        private static readonly ResourceDictionary Theme = new ResourceDictionary();
         private static string _name = "Win11Light";
 
         public static string ApplicationThemeName
@@ -89,9 +93,10 @@ namespace DevExpress.Xpf.Core
                 _name = value;
                 var resources = Application.Current?.Resources;
                 if (resources == null) return;
+                if (!resources.MergedDictionaries.Contains(Theme)) resources.MergedDictionaries.Add(Theme);
                 bool dark = value != null && (value.EndsWith("Dark", StringComparison.Ordinal) || value.EndsWith("Black", StringComparison.Ordinal));
-                resources["AccentBrush"] = new SolidColorBrush(dark ? Color.FromRgb(0x4C, 0xC2, 0xFF) : Color.FromRgb(0x00, 0x5F, 0xB8));
-                resources["Orange"] = new SolidColorBrush(Color.FromRgb(0xF7, 0x8C, 0x1E));
+                Theme["AccentBrush"] = new SolidColorBrush(dark ? Color.FromRgb(0x4C, 0xC2, 0xFF) : Color.FromRgb(0x00, 0x5F, 0xB8));
+                Theme["Orange"] = new SolidColorBrush(Color.FromRgb(0xF7, 0x8C, 0x1E));
             }
         }
     }

@@ -407,7 +407,7 @@ namespace DevExpress.Xpf.Grid
             Columns.CollectionChanged += OnColumnsChanged;
             Inner.CurrentCellChanged += (s, e) => TrackCurrent();
             Inner.BeginningEdit += OnBeginningEdit;
-            Inner.MouseRightButtonUp += OnRightButtonUp;
+            Inner.AddHandler(MouseRightButtonUpEvent, new MouseButtonEventHandler(OnRightButtonUp), true);
 
             var expander = new FrameworkElementFactory(typeof(Expander)) { Name = "group" };
             expander.AddHandler(LoadedEvent, new RoutedEventHandler(OnGroupLoaded));
@@ -459,6 +459,8 @@ namespace DevExpress.Xpf.Grid
         public object SelectedItem { get => Inner.SelectedItem; set => Inner.SelectedItem = value; }
 
         public GridColumn CurrentColumn { get => Inner.CurrentColumn as GridColumn; set => Inner.CurrentColumn = value; }
+
+        public new bool Focus() => Inner.Focus();
 
         public int GetRowHandleByListIndex(int listIndex)
             => ItemsSource is IList list && listIndex >= 0 && listIndex < list.Count ? Inner.Items.IndexOf(list[listIndex]) : int.MinValue;
