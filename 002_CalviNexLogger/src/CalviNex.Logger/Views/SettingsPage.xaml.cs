@@ -937,7 +937,7 @@ namespace CalviNex.Logger.Views
 
             int rows = ChannelCountForDc() + 1;   // + TIME
             double bytesPerHour = rows * 8.0 * (1000.0 / ms) * 3600.0;   // 칸마다 double 8바이트
-            estimate.Text = Loc.Format("Set_EstimateText", bytesPerHour / 1e9, bytesPerHour * 24 / 1e9,
+            estimate.Text = Loc.Format("Set_EstimateText", bytesPerHour / Services.DataFolderUsage.BytesPerGb, bytesPerHour * 24 / Services.DataFolderUsage.BytesPerGb,
                 1000.0 / ms, rows - 1);
         }
 
