@@ -1,0 +1,59 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CalviNex.Controller;
+using CalviNex.Core.Logging;
+using CalviNex.Logger.Diagnostics;
+using CalviNex.Logger.Services;
+using Xunit;
+
+namespace CalviNex.Tests
+{
+    [Collection("Controller")]
+    public sealed class LinkBenchmarkTests : System.IDisposable
+    {
+        readonly string _dir = Directory.CreateTempSubdirectory("netdiag").FullName;
+
+        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+        // As the Network page's Run and --netdiag drive it.
+        BenchmarkResult Run()
+        {
+            var cfg = new LoggerConfig { ConnectionType = "Simulator", DataFolder = _dir };
+            cfg.Channels.Add(new ChannelConfig("FPOS(0)", "mm"));
+            cfg.Channels.Add(new ChannelConfig("FVEL(0)", "mm/s"));
+            Assert.Empty(cfg.Validate());
+            return LinkBenchmark.Run(BenchmarkSettings.From(cfg), NicInspector.InspectRoute(cfg.ControllerIp, true), null, CancellationToken.None);
+        }
+
+        [Fact]
+        public void MeasuresTheLinkAndSavesTheReport()
+        {
+            var r = Run();
+
+            Assert.Equal(3, r.Rows);
+            Assert.True(r.Sizes.Count >= 2);
+            Assert.All(r.Sizes, s => Assert.True(s.Ms.Count >= 20 && s.Ms.P50 > 0));
+            Assert.True(r.Model.Conservative && r.Model.MsPerKb >= 0 && r.Model.FixedMs >= 0);
+            Assert.Equal(2, r.Current.Channels);
+            Assert.True(r.Current.Headroom > 0);
+            Assert.Contains(r.Polls, p => p.IsCurrentInterval && p.Ms.Count > 0);
+
+            string path = LinkBenchmark.Save(r);
+            Assert.StartsWith(Path.Combine(_dir, "Diagnostics"), path);
+            Assert.Equal(LinkBenchmark.BuildReport(r), File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void RunningCollectionIsRefused()
+        {
+            using var other = new AcsClient();
+            other.Connect(AcsConnectionType.Simulator, null, 0);
+            other.ClearVariables();
+            other.DeclareMatrix("OTHER", 2, 1000);
+            other.StartCyclicDc("OTHER", 1000, 1, new[] { "TIME", "FPOS(0)" });
+            try { Assert.Throws<BenchmarkRefusedException>(() => Run()); }
+            finally { other.StopCollect(); }
+        }
+    }
+}
