@@ -1,8 +1,8 @@
 using System.IO;
 using System.Linq;
 using System.Threading;
-using CalviNex.Controller;
 using CalviNex.Core.Logging;
+using CalviNex.Logger;
 using CalviNex.Logger.Diagnostics;
 using CalviNex.Logger.Services;
 using Xunit;
@@ -34,9 +34,9 @@ namespace CalviNex.Tests
             Assert.Equal(3, r.Rows);
             Assert.True(r.Sizes.Count >= 2);
             Assert.All(r.Sizes, s => Assert.True(s.Ms.Count >= 20 && s.Ms.P50 > 0));
-            Assert.True(r.Model.Conservative && r.Model.MsPerKb >= 0 && r.Model.FixedMs >= 0);
+            Assert.True(r.Model.Conservative && !r.Typical.Conservative && r.Model.MaxBytesPerSecond(r.Rows) > 0);
             Assert.Equal(2, r.Current.Channels);
-            Assert.True(r.Current.Headroom > 0);
+            Assert.True(r.Current.Headroom > 1);
             Assert.Contains(r.Polls, p => p.IsCurrentInterval && p.Ms.Count > 0);
 
             string path = LinkBenchmark.Save(r);
@@ -47,12 +47,8 @@ namespace CalviNex.Tests
         [Fact]
         public void RunningCollectionIsRefused()
         {
-            using var other = new AcsClient();
-            other.Connect(AcsConnectionType.Simulator, null, 0);
-            other.ClearVariables();
-            other.DeclareMatrix("OTHER", 2, 1000);
-            other.StartCyclicDc("OTHER", 1000, 1, new[] { "TIME", "FPOS(0)" });
-            try { Assert.Throws<BenchmarkRefusedException>(() => Run()); }
+            using var other = LoggerEngineTests.Collect();
+            try { Assert.Equal(Loc.Str("Net_Bench_DcRunning"), Assert.Throws<BenchmarkRefusedException>(() => Run()).Message); }
             finally { other.StopCollect(); }
         }
     }

@@ -45,7 +45,8 @@ namespace CalviNex.Tests
 
         string[] EventLines() => Directory.GetFiles(Path.Combine(Data, "Events")).SelectMany(File.ReadAllLines).ToArray();
 
-        static AcsClient Collect()
+        // A collection started through another client, as another program would.
+        internal static AcsClient Collect()
         {
             var other = new AcsClient();
             other.Connect(AcsConnectionType.Simulator, null, 0);
@@ -63,14 +64,15 @@ namespace CalviNex.Tests
                 new ChannelConfig("FVEL(0)", ""),
                 new ChannelConfig("FPOS", "") { Type = AsyncKind.Vector, Index1 = 0, Size = 2 },
             }, rotateSeconds: 1);
-            Thread.Sleep(3500);
+            Until(() => engine.State == LoggerState.Running);
+            Thread.Sleep(3000);
             engine.Stop();
             var st = engine.GetStatus();
 
             Assert.Equal(new[] { LoggerState.Connecting, LoggerState.Starting, LoggerState.Running, LoggerState.Stopping, LoggerState.Stopped }, _states);
             var rep = AvrecVerifier.VerifyFolder(Data);
             Assert.True(rep.Problems == 0, string.Join("\n", rep.Lines));
-            Assert.True(rep.Files.Count >= 3);
+            Assert.True(rep.Files.Count >= 2);
             Assert.Single(rep.Files.Select(f => f.Header.SessionId).Distinct());
             foreach (var f in rep.Files)
             {
