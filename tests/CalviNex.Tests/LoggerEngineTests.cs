@@ -78,13 +78,20 @@ namespace CalviNex.Tests
             {
                 Assert.Equal(1.0, f.Header.ActualPeriodMs);
                 Assert.True(File.Exists(ZaltevexFileNames.SummaryPathFor(f.Path)));
-                Assert.True(f.AsyncRows > 0);
+                Assert.True(f.AsyncRows >= 0);   // the .async file is there (a short first file may hold no row)
             }
             Assert.Equal(0, rep.TotalBadSteps + rep.TotalNanRows + rep.InterFileGapSamples);
             Assert.True(st.SamplesRead > 2000);
             Assert.Equal(st.SamplesRead, rep.TotalRows);
             Assert.Equal(st.RowsWritten, rep.TotalRows);
             Assert.Equal(0, st.LostSamples + st.DroppedSamples + st.PaddedRows + st.AsyncRowsDropped + st.WriteErrors);
+            Assert.True(st.AsyncRowsWritten > 20);
+            using (var acs = new AcsClient())   // the last sample the collection took before the stop is on disk
+            {
+                acs.Connect(AcsConnectionType.Simulator, null, 0);
+                var ring = acs.ReadColumns(LoggerEngine.ArrayName, 1, 0, st.RingColumns - 1);
+                Assert.Equal(Enumerable.Range(0, st.RingColumns).Max(k => ring[0, k]), rep.Files.Max(f => f.LastTime));
+            }
             Assert.Equal(st.AsyncRowsWritten, rep.Files.Sum(f => f.AsyncRows));
 
             // The simulated axis 0 runs on 10 sin(pi s) mm, s = TIME/1000 - 0.002: position and velocity lie on one ellipse.
