@@ -53,6 +53,25 @@ namespace CalviNex.Tests
             }
         }
 
+        [Fact]
+        public void DataFolderUsageCountsOnlyRecordings()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "LoggerTests-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "2026-03-04"));
+                File.WriteAllBytes(Path.Combine(dir, "2026-03-04", "ZaltevexLogData_03-04_10.record"), new byte[10]);
+                File.WriteAllBytes(Path.Combine(dir, "ZaltevexLogData_03-04_10.async"), new byte[5]);
+                File.WriteAllBytes(Path.Combine(dir, "notes.txt"), new byte[100]);
+                Assert.Equal(15, DataFolderUsage.Bytes(dir));
+                Assert.Equal(0, DataFolderUsage.Bytes(Path.Combine(dir, "missing")));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Theory]
         [InlineData("*SpeedDuplex", "0", DiagLevel.Ok)]
         [InlineData("*SpeedDuplex", "3", DiagLevel.Risk)]
