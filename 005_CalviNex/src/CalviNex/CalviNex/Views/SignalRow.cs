@@ -251,7 +251,7 @@ namespace CalviNex.Viewer.Views
                 Color = color,
                 LineSize = Math.Max(1, Math.Min(5, setting.LineSize)),
                 YAxis = setting.RightAxis ? AxisRight : AxisLeft,
-                Preprocess = setting.Preprocess,
+                Preprocess = setting.Preprocess ?? Preprocess.None,
             };
         }
 

@@ -63,7 +63,7 @@ namespace CalviNex.Viewer
         // FFT options.
         public int FftSpanCount { get; set; } = 1;
         public List<FftSpanSetting> FftSpans { get; set; } = new List<FftSpanSetting>();
-        public FftWindow FftWindow { get; set; } = FftWindow.Hanning;
+        public FftWindow FftWindow { get; set; } = FftWindow.Hann;
         public bool FftRemoveDc { get; set; } = true;
         public string FftXMin { get; set; } = "";
         public string FftXMax { get; set; } = "";
