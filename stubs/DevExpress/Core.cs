@@ -1,7 +1,6 @@
-// Stands in for DevExpress WPF (DevExpress.Xpf.Core): themed window, buttons, tabs, message box, theme name, markup extensions.
+// Stands in for DevExpress WPF (DevExpress.Xpf.Core): themed window, buttons, tabs, message box, theme name, image markup extension.
 using System;
 using System.Globalization;
-using System.Resources;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
@@ -113,28 +112,6 @@ namespace DevExpress.Xpf.Core
             var formatted = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
                 new Typeface("Segoe UI Symbol"), 14, Brushes.Black, 1.0);
             return new DrawingImage(new GeometryDrawing(Brushes.Black, null, formatted.BuildGeometry(new Point())));
-        }
-    }
-
-    /// <summary>{dx:LocalizationService Key=K, Type=T}: the string K from the "Resources.Strings" table of T's assembly (or the XAML root's).</summary>
-    public class LocalizationServiceExtension : MarkupExtension
-    {
-        public string Key { get; set; }
-
-        public Type Type { get; set; }
-
-        public override object ProvideValue(IServiceProvider serviceProvider)
-        {
-            string key = (Key ?? string.Empty).Trim();
-            var assembly = Type?.Assembly
-                ?? (serviceProvider?.GetService(typeof(System.Xaml.IRootObjectProvider)) as System.Xaml.IRootObjectProvider)?.RootObject?.GetType().Assembly;
-            if (assembly == null) return key;
-            try
-            {
-                return new ResourceManager(assembly.GetName().Name + ".Resources.Strings", assembly)
-                    .GetString(key, CultureInfo.CurrentUICulture) ?? key;
-            }
-            catch (MissingManifestResourceException) { return key; }
         }
     }
 }
