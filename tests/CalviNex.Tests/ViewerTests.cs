@@ -11,11 +11,15 @@ namespace CalviNex.Tests;
 
 public sealed class ViewerTests : IDisposable
 {
-    readonly string _dir = Path.Combine(Path.GetTempPath(), "viewer-tests-" + Guid.NewGuid().ToString("N"));
+    readonly TempDir _temp = new TempDir();
 
-    public void Dispose()
+    public void Dispose() => _temp.Dispose();
+
+    [Fact]
+    public void TextsComeFromTheViewerStringTable()
     {
-        if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+        Assert.Equal("Chart 2", Loc.Format("Signals_Group", 2));
+        Assert.Equal("2 file(s), 1.5 s, read in 30 ms", Loc.Format("State_Ready", 2, 1.5, 30L));
     }
 
     [Fact]
@@ -31,7 +35,7 @@ public sealed class ViewerTests : IDisposable
         settings.Channels.Add(fft);
         settings.OpenChannels.Add(fft.Id);
         settings.ActiveChannel = fft.Id;
-        var path = Path.Combine(_dir, ViewerSettings.FileName);
+        var path = _temp[ViewerSettings.FileName];
 
         SettingsStore.Save(path, settings);
         var back = SettingsStore.Load<ViewerSettings>(path);
@@ -62,12 +66,12 @@ public sealed class ViewerTests : IDisposable
             data[i * 2] = i;
             data[i * 2 + 1] = 5 + Math.Sin(2 * Math.PI * 50 * i / 1000.0);
         }
-        var file = ZaltevexFileNames.RecordPath(_dir, header.FirstRowUtc.ToLocalTime(), TimeSpan.FromHours(1));
+        var file = ZaltevexFileNames.RecordPath(_temp.Dir, header.FirstRowUtc.ToLocalTime(), TimeSpan.FromHours(1));
         using (var writer = new AvrecWriter(file, header)) writer.WriteRows(data, 0, rows);
 
         var channel = new AnalysisChannel();
         var signal = new SignalSetting { ChannelKey = "FPOS(0)", Preprocess = Preprocess.Derivative };
-        using var range = LogRange.Open(LogCatalog.Scan(_dir).Files);
+        using var range = LogRange.Open(LogCatalog.Scan(_temp.Dir).Files);
         int[] channels = { range.Channels.Single(c => c.Key == signal.ChannelKey).Index };
         var samples = range.ReadSamples(0, range.DurationSeconds, channels, 1);
         var values = Spectrum.Apply(signal.Preprocess.Value, samples.Values[0], samples.GridStep);
@@ -76,5 +80,6 @@ public sealed class ViewerTests : IDisposable
 
         Assert.Equal(rows, samples.Count);
         Assert.Equal(50, result.PeakHz, 1);
+        Assert.InRange(result.PeakValue, 300, 320); // the derivative's amplitude, 2π·50 per unit
     }
 }

@@ -56,6 +56,7 @@ namespace CalviNex.Viewer.Views
             _visible = visibleChannels ?? new List<int>();
             visibleOnly.IsEnabled = _cancel == null && _visible.Count > 0;
             if (_visible.Count == 0 && _cancel == null) allChannels.IsChecked = true;
+            else if (_cancel == null && allChannels.IsChecked != true) visibleOnly.IsChecked = true;
 
             var current = rangeCombo.ItemsSource as List<CsvRangeChoice>;
             var selected = rangeCombo.SelectedItem as CsvRangeChoice;
