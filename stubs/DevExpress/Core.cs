@@ -75,29 +75,10 @@ namespace DevExpress.Xpf.Core
                 : MessageBox.Show(owner, messageBoxText, caption, button, icon, defaultResult);
     }
 
-    /// <summary>
-    /// Keeps the theme name and supplies the theme's brushes (AccentBrush, Orange) in a dictionary merged into the
-    /// application resources, so that the application's own resources of the same keys win.
-    /// </summary>
+    /// <summary>Keeps the theme name the code sets.</summary>
     public static class ApplicationThemeHelper
     {
-        private static readonly ResourceDictionary Theme = new ResourceDictionary();
-        private static string _name = "Win11Light";
-
-        public static string ApplicationThemeName
-        {
-            get => _name;
-            set
-            {
-                _name = value;
-                var resources = Application.Current?.Resources;
-                if (resources == null) return;
-                if (!resources.MergedDictionaries.Contains(Theme)) resources.MergedDictionaries.Add(Theme);
-                bool dark = value != null && (value.EndsWith("Dark", StringComparison.Ordinal) || value.EndsWith("Black", StringComparison.Ordinal));
-                Theme["AccentBrush"] = new SolidColorBrush(dark ? Color.FromRgb(0x4C, 0xC2, 0xFF) : Color.FromRgb(0x00, 0x5F, 0xB8));
-                Theme["Orange"] = new SolidColorBrush(Color.FromRgb(0xF7, 0x8C, 0x1E));
-            }
-        }
+        public static string ApplicationThemeName { get; set; } = "Win11Light";
     }
 
     /// <summary>{dx:DXImage Image=Add_16x16.png}: a small drawn glyph named after the image.</summary>
