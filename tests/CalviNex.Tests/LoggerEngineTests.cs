@@ -17,9 +17,11 @@ namespace CalviNex.Tests
     {
         readonly string _dir = Directory.CreateTempSubdirectory("engine").FullName;
         readonly List<LoggerState> _states = new List<LoggerState>();
+        LoggerEngine _engine;
         string Data => Path.Combine(_dir, "data");
 
-        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+        // A failed test still stops its engine, so the shared simulator is left without a collection.
+        public void Dispose() { _engine?.Stop(); try { Directory.Delete(_dir, true); } catch { } }
 
         // The headless mode's path: the config file is read back and the engine started with it.
         LoggerEngine Start(string[] dc, ChannelConfig[] async = null, int rotateSeconds = 0, Func<string, bool> confirm = null, Action<string> refused = null)
@@ -29,7 +31,7 @@ namespace CalviNex.Tests
             if (async != null) cfg.AsyncChannels.AddRange(async);
             string path = Path.Combine(_dir, "logger-config.xml");
             SettingsStore.SaveConfig(path, cfg);
-            var engine = new LoggerEngine(new LoggerEventLog(Data)) { ConfirmTakeover = confirm };
+            var engine = _engine = new LoggerEngine(new LoggerEventLog(Data)) { ConfirmTakeover = confirm };
             engine.StateChanged += s => { lock (_states) _states.Add(s); };
             if (refused != null) engine.StartRefused += refused;
             engine.Start(SettingsStore.LoadOrCreateConfig(path), new LoggerOptions { ConfigPath = path, RotateSeconds = rotateSeconds });
