@@ -227,7 +227,7 @@ namespace DevExpress.Xpf.Grid
 
         internal object Read(object row) => Property(row)?.GetValue(row);
 
-        private PropertyDescriptor Property(object row) => row == null || string.IsNullOrEmpty(FieldName) ? null : TypeDescriptor.GetProperties(row)[FieldName];
+        internal PropertyDescriptor Property(object row) => row == null || string.IsNullOrEmpty(FieldName) ? null : TypeDescriptor.GetProperties(row)[FieldName];
 
         private bool IsBool(object row)
             => EditSettings is CheckEditSettings || (EditSettings == null && Property(row)?.PropertyType is Type t && (t == typeof(bool) || t == typeof(bool?)));
@@ -397,7 +397,7 @@ namespace DevExpress.Xpf.Grid
         };
         private readonly HashSet<object> _expanded = new HashSet<object>();
         private TableView _view;
-        private IDisposable _deferred;
+        private IEnumerable _held;
         private object _current;
 
         public GridControl()
@@ -490,12 +490,20 @@ namespace DevExpress.Xpf.Grid
             SyncGroups();
         }
 
-        public void BeginDataUpdate() => _deferred ??= Inner.Items.DeferRefresh();
+        /// <summary>Detaches the rows until EndDataUpdate, so the bound collection may change freely meanwhile.</summary>
+        public void BeginDataUpdate()
+        {
+            if (_held != null) return;
+            _held = Inner.ItemsSource;
+            Inner.ItemsSource = null;
+        }
 
         public void EndDataUpdate()
         {
-            _deferred?.Dispose();
-            _deferred = null;
+            if (_held == null) return;
+            var source = _held;
+            _held = null;
+            ItemsSource = source;
         }
 
         public void RefreshData()
@@ -588,8 +596,10 @@ namespace DevExpress.Xpf.Grid
 
         private void OnBeginningEdit(object sender, DataGridBeginningEditEventArgs e)
         {
-            if (_view == null || e.Column is not ColumnBase column) return;
+            if (e.Column is not ColumnBase column) return;
             var row = e.Row.Item;
+            if (column.Property(row)?.IsReadOnly == true) { e.Cancel = true; return; }
+            if (_view == null) return;
             var args = new ShowingEditorEventArgs(row, HandleOf(row), column as GridColumn, column.Read(row));
             _view.RaiseShowingEditor(args);
             e.Cancel = args.Cancel;

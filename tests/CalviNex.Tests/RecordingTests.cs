@@ -53,8 +53,12 @@ public class RecordingTests
             aw.WriteRow(1600, 1601, 0, 1, new[] { 8.0 }, 0);
         }
 
+        var foreign = t["ZaltevexLogData_foreign.record"];
+        File.WriteAllBytes(foreign, new byte[AvrecHeader.Size + 100]);
+
         var cat = LogCatalog.Scan(t.Dir);
         var file = Assert.Single(cat.Files);
+        Assert.StartsWith(foreign + ": ", Assert.Single(cat.Problems));
         Assert.Equal(200, file.Rows);
         Assert.Equal(Start.AddMilliseconds(1990), file.EndUtc);
 

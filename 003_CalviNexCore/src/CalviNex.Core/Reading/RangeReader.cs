@@ -62,7 +62,7 @@ public sealed class LogCatalog
                         (long)Math.Round((rows - 1) * h.ActualPeriodMs * TimeSpan.TicksPerMillisecond)),
                 });
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidDataException)
             {
                 c.Problems.Add(path + ": " + ex.Message);
             }
