@@ -76,6 +76,9 @@ namespace CalviNex.Tests
             Assert.True(rep.Problems == 0, string.Join("\n", rep.Lines));
             Assert.True(rep.Files.Count >= 2);
             Assert.Single(rep.Files.Select(f => f.Header.SessionId).Distinct());
+            var files = rep.Files.OrderBy(f => f.Header.FileSequence).ToList();
+            for (int i = 1; i < files.Count; i++)   // a continuing file lies on the session's time grid
+                Assert.Equal(files[i - 1].Header.FirstRowUtc.AddTicks(files[i - 1].Rows * TimeSpan.TicksPerMillisecond), files[i].Header.FirstRowUtc);
             foreach (var f in rep.Files)
             {
                 Assert.Equal(1.0, f.Header.ActualPeriodMs);

@@ -21,15 +21,16 @@ public class RecordingTests
     static readonly DateTime Start = new DateTime(2026, 1, 2, 3, 0, 0, DateTimeKind.Utc);
     static readonly Guid Session = Guid.NewGuid();
 
-    // Rows every 10 ms from controller time 1000; column c holds row * c, or the time for a TIME channel.
-    static string WriteRecording(string root, int rows, int gapFrom, int gapRows, params string[] vars)
+    // Rows every 10 ms from controller time 1000, the file starting at row from; column c holds row * c, or the time for a TIME channel.
+    static string WriteRecording(string root, int from, int rows, int gapFrom, int gapRows, params string[] vars)
     {
-        var h = new AvrecHeader { RequestedPeriodMs = 10, ActualPeriodMs = 10, SessionId = Session, FirstRowUtc = Start, FirstRowControllerTime = 1000 };
+        var first = Start.AddMilliseconds(10 * from);
+        var h = new AvrecHeader { RequestedPeriodMs = 10, ActualPeriodMs = 10, SessionId = Session, FirstRowUtc = first, FirstRowControllerTime = 1000 + 10 * from };
         foreach (var v in vars) h.Channels.Add(new ChannelConfig(v, "mm"));
-        var path = ZaltevexFileNames.RecordPath(root, Start.ToLocalTime(), TimeSpan.FromHours(1));
+        var path = ZaltevexFileNames.RecordPath(root, first.ToLocalTime(), TimeSpan.FromHours(1));
         using var w = new AvrecWriter(path, h);
         var row = new double[h.Columns];
-        for (int i = 0; i < rows; i++)
+        for (int i = from; i < from + rows; i++)
         {
             double t = 1000 + 10 * i;
             if (i == gapFrom) { w.WriteNanRows(t, 10, gapRows); i += gapRows - 1; continue; }
@@ -44,7 +45,7 @@ public class RecordingTests
     public void Viewer_reads_and_exports_a_recording()
     {
         using var t = new TempDir();
-        var path = WriteRecording(t.Dir, 200, 110, 20, "A", "B");
+        var path = WriteRecording(t.Dir, 0, 200, 110, 20, "A", "B");
         var ah = new AsyncHeader { AsyncIntervalMs = 100, DcPeriodMs = 10, DcT0 = 1000, SessionId = Session };
         ah.Channels.Add(new ChannelConfig("S", "V"));
         using (var aw = new AsyncWriter(ZaltevexFileNames.AsyncPathFor(path), ah))
@@ -100,6 +101,13 @@ public class RecordingTests
         Assert.EndsWith(",1500,50,100,7", lines[51]);
         Assert.EndsWith(",1510,51,102,", lines[52]);
         Assert.EndsWith(",2100,,,", lines[111]);
+
+        // A continuing file read at one slot per row; its 120 rows end on a time that truncation would lose.
+        WriteRecording(t.Dir, 200, 120, -1, 0, "A", "B");
+        using var both = LogRange.Open(LogCatalog.Scan(t.Dir).Files);
+        var all = both.ReadSamples(0, both.DurationSeconds, new[] { 0 }, 1);
+        Assert.Equal(320, all.Count);
+        Assert.All(Enumerable.Range(0, 320).Where(k => k < 110 || k >= 130), k => Assert.Equal(k, all.Values[0][k]));
     }
 
     [Fact]
@@ -129,7 +137,7 @@ public class RecordingTests
     public void Verifier_passes_a_good_recording_and_flags_a_damaged_one()
     {
         using var t = new TempDir();
-        var path = WriteRecording(t.Dir, 50, 10, 5, "A", "TIME");
+        var path = WriteRecording(t.Dir, 0, 50, 10, 5, "A", "TIME");
         var good = AvrecVerifier.VerifyFolder(t.Dir);
         Assert.Equal((0, 50L, 5L), (good.Problems, good.TotalRows, good.TotalNanRows));
 

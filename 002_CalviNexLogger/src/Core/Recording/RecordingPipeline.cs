@@ -100,6 +100,7 @@ namespace CalviNex.Logger.Engine
 
         private SessionInfo _session;
         private AvrecWriter _writer;
+        private AvrecHeader _lastHeader;
         private int _fileSeq;
         /// <summary>Next expected absolute index in the current session. Used for duplicate and gap detection.</summary>
         private long _expectedIndex;
@@ -452,7 +453,9 @@ namespace CalviNex.Logger.Engine
         private void OpenFile(long firstIndex, double firstTime)
         {
             var session = _session;
-            DateTime firstUtc = UtcOf(firstTime);
+            // A continuing file keeps the session's timeline: the previous file's start plus the controller time between them.
+            DateTime firstUtc = _fileSeq == 0 ? UtcOf(firstTime)
+                : _lastHeader.FirstRowUtc.AddTicks((long)Math.Round((firstTime - _lastHeader.FirstRowControllerTime) * 10000.0));
             var header = new AvrecHeader
             {
                 RequestedPeriodMs = session.RequestedPeriodMs, ActualPeriodMs = session.PeriodMs, SessionId = session.Id,
@@ -474,6 +477,7 @@ namespace CalviNex.Logger.Engine
                 catch { _writer.Dispose(); _writer = null; throw; }
             }
             _fileSeq++;
+            _lastHeader = header;
             _nextBoundaryUtc = NextBoundaryUtc(firstUtc);
             _currentInfo = new CurrentFileInfo { Path = path, Sequence = header.FileSequence, FirstRowLocal = firstLocal, NextBoundaryLocal = _nextBoundaryUtc.ToLocalTime() };
             _flushClock.Restart();

@@ -81,7 +81,7 @@ namespace CalviNex.Core.Reading
                     };
                     result._segments.Add(segment);
                     var up = header.FirstRowUtc.AddSeconds(first * seconds);
-                    var down = header.FirstRowUtc.AddSeconds((rows - 1) * seconds);
+                    var down = header.FirstRowUtc.AddTicks((long)Math.Round((rows - 1) * header.ActualPeriodMs * TimeSpan.TicksPerMillisecond));
                     if (up < start) start = up;
                     if (down > end) end = down;
                     if (seconds < period) period = seconds;
