@@ -117,7 +117,7 @@ namespace CalviNex.Logger.Views
             ClearLive();
             ClearLogger();
             ClearResult();
-            UpdateVerdict();
+            SetMeasuring();
         }
 
         internal void Initialize(Func<LoggerConfig> currentConfig, LoggerEventLog log, string backupPath)

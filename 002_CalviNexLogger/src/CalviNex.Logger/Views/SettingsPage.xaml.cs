@@ -610,11 +610,14 @@ namespace CalviNex.Logger.Views
             dcCheckPill.Visibility = Visibility.Hidden;
         }
 
-        // 변수 이름을 고치면 전의 검사 결과를 감춘다
+        // 변수 이름을 고치면 전의 검사 결과를 감추고, 채운 칸 수가 바뀌니 추정도 다시 그린다
         private void OnChannelCellChanged(object sender, DevExpress.Xpf.Grid.CellValueChangedEventArgs e)
         {
             if (e.Column.FieldName == "Variable" && ValueChanged(e))
+            {
                 dcCheckPill.Visibility = Visibility.Hidden;
+                UpdateEstimate();
+            }
         }
 
         /// <summary>진단 변수 검사 — 입력한 변수를 따로 검사하지 않고 진단 요청 하나에 합쳐 보낸다</summary>
