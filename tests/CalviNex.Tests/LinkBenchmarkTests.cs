@@ -17,13 +17,14 @@ namespace CalviNex.Tests
         public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
         // As the Network page's Run and --netdiag drive it.
-        BenchmarkResult Run()
+        BenchmarkResult Run(System.Action<LoggerConfig> change = null, CancellationToken ct = default)
         {
             var cfg = new LoggerConfig { ConnectionType = "Simulator", DataFolder = _dir };
             cfg.Channels.Add(new ChannelConfig("FPOS(0)", "mm"));
             cfg.Channels.Add(new ChannelConfig("FVEL(0)", "mm/s"));
+            change?.Invoke(cfg);
             Assert.Empty(cfg.Validate());
-            return LinkBenchmark.Run(BenchmarkSettings.From(cfg), NicInspector.InspectRoute(cfg.ControllerIp, true), null, CancellationToken.None);
+            return LinkBenchmark.Run(BenchmarkSettings.From(cfg), NicInspector.InspectRoute(cfg.ControllerIp, true), null, ct);
         }
 
         [Fact]
@@ -50,6 +51,14 @@ namespace CalviNex.Tests
             using var other = LoggerEngineTests.Collect();
             try { Assert.Equal(Loc.Str("Net_Bench_DcRunning"), Assert.Throws<BenchmarkRefusedException>(() => Run()).Message); }
             finally { other.StopCollect(); }
+        }
+
+        // At 200 ms a sample the 100 ms poll still reads a column: the run is planned and fills the ring until cancelled.
+        [Fact]
+        public void LongSamplePeriodRunsUntilCancelled()
+        {
+            using var cancel = new CancellationTokenSource(1000);
+            Assert.ThrowsAny<System.OperationCanceledException>(() => Run(c => { c.ConnectionType = "Ethernet"; c.ControllerIp = "127.0.0.1"; c.PeriodMs = 200; }, cancel.Token));
         }
     }
 }

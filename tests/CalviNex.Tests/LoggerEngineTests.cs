@@ -157,6 +157,18 @@ namespace CalviNex.Tests
         }
 
         [Fact]
+        public void StopThatTimesOutLeavesTheEngineActive()
+        {
+            var engine = Start(new[] { "FPOS(0)" });
+            Until(() => engine.State == LoggerState.Running);
+            engine.Stop(0);                  // the poller is still finishing its session
+            Assert.True(engine.IsActive);
+            engine.Stop();
+            Assert.False(engine.IsActive);
+            Assert.Equal(LoggerState.Stopped, engine.State);
+        }
+
+        [Fact]
         public void CollectionStoppedBehindItsBackStartsANewSession()
         {
             var engine = Start(new[] { "FPOS(0)" });

@@ -143,7 +143,8 @@ namespace CalviNex.Logger.Services
             using (var s = new ManagementObjectSearcher(scope,
                 new ObjectQuery("SELECT Name, DriverDescription, DriverProvider, DriverVersionString, DriverDate, FullDuplex, MediaDuplexState FROM MSFT_NetAdapter WHERE InterfaceIndex = " + info.InterfaceIndex)))
             {
-                foreach (ManagementObject o in s.Get())
+                using (ManagementObjectCollection found = s.Get())
+                foreach (ManagementObject o in found)
                 using (o)
                 {
                     info.Name = Str(o["Name"]) ?? info.Name;
@@ -164,7 +165,8 @@ namespace CalviNex.Logger.Services
             using (var s = new ManagementObjectSearcher(scope,
                 new ObjectQuery("SELECT DisplayName, DisplayValue, RegistryKeyword, RegistryValue, ValidDisplayValues, ValidRegistryValues FROM MSFT_NetAdapterAdvancedPropertySettingData WHERE Name = '" + adapter + "'")))
             {
-                foreach (ManagementObject o in s.Get())
+                using (ManagementObjectCollection found = s.Get())
+                foreach (ManagementObject o in found)
                 using (o)
                 {
                     var set = new NicSetting

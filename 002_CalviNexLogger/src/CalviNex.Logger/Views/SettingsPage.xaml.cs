@@ -527,18 +527,19 @@ namespace CalviNex.Logger.Views
                         return (Fw: client.FirmwareVersion(), Ctime: client.ReadCtime(), Xarr: client.ReadXarrsize());
                 });
 
-                // 전체 배열을 행마다 고르게 나눈다
+                // 그 시점의 주기 — BuildPeriods는 이 값으로 고를 항목을 거른다
+                _ctimeMs = result.Ctime;
+                BuildPeriods(requested);
+
+                // 전체 배열을 행마다 고르게 나눈다 — 컨트롤러 주기에 맞춘 주기로 잰다
                 int frame = result.Xarr / rows;
-                double limitSeconds = frame * requested / 1000.0;   // ms → s
+                double limitSeconds = frame * SelectedPeriodMs / 1000.0;   // ms → s
 
                 var notes = new System.Collections.Generic.List<string>
                     {
                         Loc.Format("Set_ConnOk", result.Fw, result.Ctime, result.Xarr, rows, frame, limitSeconds)
                     };
 
-                // 그 시점의 주기 — BuildPeriods는 이 값으로 고를 항목을 거른다
-                _ctimeMs = result.Ctime;
-                BuildPeriods(requested);
                 // 고른 주기가 컨트롤러 주기에 맞게 바뀌었는지
                 bool adjusted = Math.Abs(SelectedPeriodMs - requested) >= 1e-9;
                 if (adjusted)
@@ -965,9 +966,11 @@ namespace CalviNex.Logger.Views
 
         private double? _usageGb;        // 마지막으로 잰 값
         private string _usageError;      // 재기 실패한 이유
+        private int _usageRun;           // 마지막으로 시작한 측정 — 늦게 끝난 이전 측정은 버린다
 
         private async void UpdateUsage(string folder)
         {
+            int run = ++_usageRun;
             _usageGb = null;
             _usageError = null;
             usageText.Text = "…";
@@ -975,10 +978,12 @@ namespace CalviNex.Logger.Views
             try
             {
                 long bytes = await System.Threading.Tasks.Task.Run(() => CalviNex.Logger.Services.DataFolderUsage.Bytes(folder));
+                if (run != _usageRun) return;
                 _usageGb = bytes / (1024.0 * 1024 * 1024);
             }
             catch (Exception ex)
             {
+                if (run != _usageRun) return;
                 _usageError = ex.Message;
             }
             ShowUsage();

@@ -224,7 +224,7 @@ namespace CalviNex.Logger.Engine
             if (t == null) return;
             _stopRequested = true;
             _wake.Set();
-            if (!t.Join(timeoutMs)) _log.Error(Loc.Str("Log_PollerTimeout"));
+            if (!t.Join(timeoutMs)) { _log.Error(Loc.Str("Log_PollerTimeout")); return; }   // resta attivo: un nuovo Start aspetta che finisca
             _thread = null;
         }
 
@@ -679,10 +679,11 @@ namespace CalviNex.Logger.Engine
             double tNow = _acs.ReadTime();
             double deadline = info.TimeOf(s.NextIndex - 1);
 
-            // Il tempo non deve mai tornare indietro: se succede, non rimettiamo insieme nulla e chiudiamo la sessione.
+            // Il tempo non deve mai tornare indietro: se succede, non rimettiamo insieme nulla, fermiamo la raccolta e chiudiamo la sessione.
             if (tNow < deadline - p)
             {
                 _log.Warn(Loc.Format("Log_TimeBackward", tNow, deadline));
+                StopDc();
                 EndSession(Loc.Str("Log_Reason_TimeBackward"));
                 return;
             }

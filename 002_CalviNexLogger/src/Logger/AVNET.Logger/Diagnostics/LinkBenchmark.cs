@@ -187,7 +187,7 @@ namespace CalviNex.Logger.Diagnostics
             int chunkMax = DcReadChunk.Columns(r.Rows, r.Ring);
             foreach (int interval in intervals)
             {
-                int cols = (int)Math.Round(interval / s.PeriodMs);
+                int cols = Math.Max(1, (int)Math.Round(interval / s.PeriodMs));   // a poll reads at least one column
                 int chunk = Math.Min(chunkMax, cols);
                 polls.Add(new PollReadResult
                 {
