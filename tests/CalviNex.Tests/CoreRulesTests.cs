@@ -86,6 +86,14 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void Header_size_is_the_bytes_the_channel_list_needs()
+    {
+        var one = new List<ChannelConfig> { new ChannelConfig("FPOS(0)", "mm") };
+        var two = new List<ChannelConfig>(one) { new ChannelConfig("FVEL(0)", "mm/s") };
+        Assert.Equal(AvrecHeader.MeasureSize(one) + 13, AvrecHeader.MeasureSize(two));   // two length-prefixed strings
+    }
+
+    [Fact]
     public void Clock_step_needs_a_confirming_sample()
     {
         var d = new ClockStepDetector();

@@ -39,6 +39,7 @@ namespace CalviNex.Core.Logging
             RecordPath = recordPath;
             SummaryPath = ZaltevexFileNames.SummaryPathFor(recordPath);
 
+            byte[] hdr = header.ToBytes();
             Directory.CreateDirectory(Path.GetDirectoryName(recordPath));
             _rec = new FileStream(recordPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, BufferBytes);
             try
@@ -52,7 +53,6 @@ namespace CalviNex.Core.Logging
                 throw;
             }
 
-            byte[] hdr = header.ToBytes();
             _rec.Write(hdr, 0, hdr.Length);
             byte[] sum = new AvsumHeader
             {

@@ -36,10 +36,11 @@ namespace CalviNex.Core.Logging
         {
             var tmp = new AsyncHeader();
             tmp.Channels.AddRange(channels);
-            return tmp.ToBytes().Length;
+            return tmp.ToBytes(false).Length;
         }
 
-        public byte[] ToBytes()
+        /// <param name="padded">false: only the bytes written, without the padding to Size.</param>
+        public byte[] ToBytes(bool padded = true)
         {
             using (var ms = new MemoryStream())
             using (var writer = new BinaryWriter(ms, new UTF8Encoding(false)))
@@ -65,6 +66,8 @@ namespace CalviNex.Core.Logging
                 writer.Flush();
                 if (ms.Length > Size)
                     throw new InvalidOperationException(CoreText.Format("Fmt_AsyncHeaderTooLong", Size, ms.Length));
+                if (!padded)
+                    return ms.ToArray();
                 var result = new byte[Size];
                 Array.Copy(ms.GetBuffer(), result, (int)ms.Length);
                 return result;
@@ -160,8 +163,8 @@ namespace CalviNex.Core.Logging
             Path = path;
             Header = header;
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-            _fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 64 * 1024);
             byte[] hb = header.ToBytes();
+            _fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 64 * 1024);
             _fs.Write(hb, 0, hb.Length);
             _row = new byte[header.RowBytes];
             _columns = header.ColumnCount;

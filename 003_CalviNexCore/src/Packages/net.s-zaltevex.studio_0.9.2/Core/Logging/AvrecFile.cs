@@ -31,15 +31,16 @@ namespace CalviNex.Core.Logging
 
         /// <summary>Header bytes needed for this channel list. The header is a fixed
         /// 4096-byte contract (LogProtocol §AVRC) and every channel entry persists two
-        /// strings, so a sizeable selection can outgrow it.</summary>
+        /// strings, so a sizeable selection can outgrow it; then this throws with the size needed.</summary>
         public static int MeasureSize(IList<ChannelConfig> channels)
         {
             var tmp = new AvrecHeader();
             tmp.Channels.AddRange(channels);
-            return tmp.ToBytes().Length;
+            return tmp.ToBytes(false).Length;
         }
 
-        public byte[] ToBytes()
+        /// <param name="padded">false: only the bytes written, without the padding to Size.</param>
+        public byte[] ToBytes(bool padded = true)
         {
             using (var ms = new MemoryStream())
             using (var writer = new BinaryWriter(ms, new UTF8Encoding(false)))
@@ -64,6 +65,8 @@ namespace CalviNex.Core.Logging
                 writer.Flush();
                 if (ms.Length > Size)
                     throw new InvalidOperationException(CoreText.Format("Fmt_HeaderTooLong", Size, ms.Length));
+                if (!padded)
+                    return ms.ToArray();
                 var result = new byte[Size];
                 Array.Copy(ms.GetBuffer(), result, (int)ms.Length);
                 return result;
