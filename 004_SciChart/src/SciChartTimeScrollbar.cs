@@ -98,6 +98,10 @@ namespace Chart.SciChartBackend
             {
                 start = _min;
             }
+            if (start > _max)
+            {
+                start = _max;
+            }
             if (end > _max)
             {
                 end = _max;

@@ -190,7 +190,7 @@ namespace SciChart.Charting.Visuals.PointMarkers
 
 namespace SciChart.Charting.Visuals.RenderableSeries
 {
-    public enum LineDrawMode { ClosedLines }
+    public enum LineDrawMode { Gaps }
 
     public enum VectorLengthMode { Normalized }
 

@@ -267,7 +267,8 @@ namespace Chart.SciChartBackend
             {
                 ICoordinateCalculator<double> calculator = axis.GetCurrentCoordinateCalculator();
                 var range = axis.VisibleRange;
-                if (calculator == null || range == null || !(range.Min is IConvertible) || !(range.Max is IConvertible))
+                if (calculator == null || range == null || !(range.Min is IConvertible) || !(range.Max is IConvertible)
+                    || range.Min is DateTime || range.Max is DateTime)   // dates do not convert to double
                     continue;
 
                 double min = Convert.ToDouble(range.Min);

@@ -291,11 +291,18 @@ namespace Chart.SciChartBackend
 
             _shapes.Clear();
             _byId.Clear();
+            _hasBounds = false;
             for (var i = 0; i < _groups.Count; i++)
                 _groups[i].Shapes.Clear();
             for (var i = 0; i < kept.Count; i++)
             {
                 var shape = kept[i];
+                // 경계는 남은 도형으로 다시 구한다.
+                if (!_hasBounds || shape.MinX < _minX) _minX = shape.MinX;
+                if (!_hasBounds || shape.MaxX > _maxX) _maxX = shape.MaxX;
+                if (!_hasBounds || shape.MinY < _minY) _minY = shape.MinY;
+                if (!_hasBounds || shape.MaxY > _maxY) _maxY = shape.MaxY;
+                _hasBounds = true;
                 List<int> ids;
                 if (!_byId.TryGetValue(shape.Id, out ids))
                 {
@@ -719,8 +726,8 @@ namespace Chart.SciChartBackend
                 StrokeThickness = thickness,
                 AntiAliasing = true,
                 ResamplingMode = ResamplingMode.None,
-                // 분리된 도형 사이를 잇는다.
-                DrawNaNAs = LineDrawMode.ClosedLines,
+                // 분리된 도형 사이(NaN)는 끊는다.
+                DrawNaNAs = LineDrawMode.Gaps,
                 IsVisible = false,
             };
         }
