@@ -473,8 +473,8 @@ public partial class FftAnalysisView : UserControl, IAnalysisTab, IDisposable
                 SetState(exception.Message);
                 return;
             }
-            if (results is null || _disposed || cancel.IsCancellationRequested
-                || !ReferenceEquals(range, _range)) return;
+            if (_disposed || !ReferenceEquals(range, _range)) return;
+            if (results is null || cancel.IsCancellationRequested) continue;   // this span was restarted; the next ones still run
             var first = results.Values.FirstOrDefault(r => r != null);
             if (first != null) binHz = first.BinHz;
             _spanGap[span] = results.Values.Any(r => r == null);

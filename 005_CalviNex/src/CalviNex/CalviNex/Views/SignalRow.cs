@@ -235,7 +235,7 @@ namespace CalviNex.Viewer.Views
             Color color;
             try
             {
-                color = (Color)ColorConverter.ConvertFromString(setting.ColorHex);
+                color = (Color)(ColorConverter.ConvertFromString(setting.ColorHex) ?? Colors.DodgerBlue);   // no colour: as a broken one
             }
             catch (FormatException)
             {

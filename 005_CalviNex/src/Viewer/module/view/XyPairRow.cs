@@ -42,7 +42,7 @@ namespace CalviNex.Viewer.Views
         public static XyPairRow From(XyPairSetting setting)
         {
             Color c;
-            try { c = (Color)ColorConverter.ConvertFromString(setting.ColorHex); }
+            try { c = (Color)(ColorConverter.ConvertFromString(setting.ColorHex) ?? Colors.DodgerBlue); }
             catch (FormatException) { c = Colors.DodgerBlue; }
             return new XyPairRow
             {

@@ -52,7 +52,7 @@ namespace CalviNex.Viewer
 
         private void OnDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            Report(e.ExceptionObject as Exception);
+            Dispatcher.Invoke(() => Report(e.ExceptionObject as Exception));   // the message box needs the UI thread
         }
 
         private static void Report(Exception? exception)
