@@ -190,7 +190,7 @@ namespace UI.ViewKit
             AttachWindow();
             Sync();
 
-            if (!IsShown)
+            if (!_timer.IsEnabled)
             {
                 return;
             }
