@@ -530,8 +530,7 @@ namespace CalviNex.Logger.Views
                 // 그 시점의 주기 — BuildPeriods는 이 값으로 고를 항목을 거른다
                 _ctimeMs = result.Ctime;
                 BuildPeriods(requested);
-
-                // 전체 배열을 행마다 고르게 나눈다 — 컨트롤러 주기에 맞춘 주기로 잰다
+                // 전체 배열을 행마다 고르게 나눈다
                 int frame = result.Xarr / rows;
                 double limitSeconds = frame * SelectedPeriodMs / 1000.0;   // ms → s
 
