@@ -71,21 +71,21 @@ namespace CalviNex.Controller
 
         public void Dispose() => Close();
 
-        private Api A =>
+        private Api ConnectedApi =>
             _api ?? throw new InvalidOperationException("Not connected to the controller.");
 
         public string Query(string command) =>
-            (A.Transaction(command) ?? string.Empty).Trim();
+            (ConnectedApi.Transaction(command) ?? string.Empty).Trim();
 
         public double ReadDouble(string variable, int index1 = -1, int index2 = -1) =>
             Convert.ToDouble(
-                A.ReadVariableAsScalar(variable, ProgramBuffer.ACSC_NONE, index1, index2),
+                ConnectedApi.ReadVariableAsScalar(variable, ProgramBuffer.ACSC_NONE, index1, index2),
                 CultureInfo.InvariantCulture);
 
         public double ReadTime() => ReadDouble("TIME");
 
         public string FirmwareVersion() =>
-            (A.GetFirmwareVersion() ?? string.Empty).Trim();
+            (ConnectedApi.GetFirmwareVersion() ?? string.Empty).Trim();
 
         public double ReadCtime() => ReadDouble("CTIME");
 
@@ -111,11 +111,11 @@ namespace CalviNex.Controller
             return bad;
         }
 
-        public void ClearVariables() => A.ClearVariables();
+        public void ClearVariables() => ConnectedApi.ClearVariables();
 
         public void DeclareMatrix(string name, int rows, int cols)
         {
-            A.DeclareVariable(
+            ConnectedApi.DeclareVariable(
                 AcsplVariableType.ACSC_REAL_TYPE,
                 name + "(" + rows + ")(" + cols + ")");
 
@@ -135,7 +135,7 @@ namespace CalviNex.Controller
                 throw new ArgumentException("DC supports at most " + MaxDcRows + " rows.");
             }
 
-            A.DataCollectionExt(
+            ConnectedApi.DataCollectionExt(
                 DataCollectionFlags.ACSC_DCF_CYCLIC,
                 Axis.ACSC_NONE,
                 array,
@@ -144,7 +144,7 @@ namespace CalviNex.Controller
                 string.Join("\r", variables));
         }
 
-        public void StopCollect() => A.StopCollect();
+        public void StopCollect() => ConnectedApi.StopCollect();
 
         // A bare name with optional (i)(j) subscripts, read directly as a variable.
         // Anything richer goes through the ?expr string path instead.
@@ -194,7 +194,7 @@ namespace CalviNex.Controller
         // Typed pull into a pre-allocated buffer.
         public void ReadVector(string name, int from, int count, double[] dest, int offset)
         {
-            object result = A.ReadVariableAsVector(
+            object result = ConnectedApi.ReadVariableAsVector(
                 name, ProgramBuffer.ACSC_NONE, from, from + count - 1);
 
             if (result is double[] doubles && doubles.Length == count)
@@ -219,7 +219,7 @@ namespace CalviNex.Controller
         public double[,] ReadColumns(string array, int rows, int from, int to)
         {
             int cols = to - from + 1;
-            object result = A.ReadVariableAsMatrix(
+            object result = ConnectedApi.ReadVariableAsMatrix(
                 array, ProgramBuffer.ACSC_NONE, 0, rows - 1, from, to);
 
             if (result is double[,] doubles && doubles.GetLength(0) == rows && doubles.GetLength(1) == cols)
@@ -246,9 +246,9 @@ namespace CalviNex.Controller
 
         public static bool IsCommunicationError(Exception ex)
         {
-            if (ex is ACSException ue)
+            if (ex is ACSException acsException)
             {
-                string msg = ue.Message ?? string.Empty;
+                string msg = acsException.Message ?? string.Empty;
                 return msg.IndexOf("communication", StringComparison.OrdinalIgnoreCase) >= 0
                     || msg.IndexOf("timeout", StringComparison.OrdinalIgnoreCase) >= 0
                     || msg.IndexOf("connection", StringComparison.OrdinalIgnoreCase) >= 0
