@@ -30,8 +30,8 @@ namespace UI.ViewKit
 
         private static TimeSpan ReadSource(Func<TimeSpan> source)
         {
-            TimeSpan seconds = source != null ? source() : TimeSpan.Zero;
-            return seconds > TimeSpan.Zero ? seconds : TimeSpan.FromSeconds(1);
+            TimeSpan interval = source != null ? source() : TimeSpan.Zero;
+            return interval > TimeSpan.Zero ? interval : TimeSpan.FromSeconds(1);
         }
 
         private VisibilityPollingTimer(
