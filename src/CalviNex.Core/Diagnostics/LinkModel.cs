@@ -137,7 +137,7 @@ namespace CalviNex.Core.Diagnostics
                 throw new ArgumentOutOfRangeException(nameof(periodMs));
             }
             int rows = channels + 1;
-            double polls = (double)pollIntervalMs / periodMs;
+            double polls = pollIntervalMs / periodMs;
             bool measured = pollReadMs > 0;
             var row = new CapacityRow
             {

@@ -175,13 +175,12 @@ namespace CalviNex.Core.Logging
         public void WriteRow(double timeStart, double timeEnd, long utcTicks,
             double readMs, double[] values, int offset)
         {
-            int columns = _columns;
             Put(0, timeStart);
             Put(1, timeEnd);
             // ticks (int64) are not doubles: write them as their own bit pattern.
             Buffer.BlockCopy(BitConverter.GetBytes(utcTicks), 0, _row, 2 * 8, 8);
             Put(3, readMs);
-            Buffer.BlockCopy(values, offset * 8, _row, AsyncHeader.FixedColumns * 8, columns * 8);
+            Buffer.BlockCopy(values, offset * 8, _row, AsyncHeader.FixedColumns * 8, _columns * 8);
             _fs.Write(_row, 0, _row.Length);
             RowCount++;
         }

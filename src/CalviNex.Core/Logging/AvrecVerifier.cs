@@ -115,7 +115,7 @@ namespace CalviNex.Core.Logging
                 f.Header = h;
                 long length = s.Length;
                 f.Rows = h.RowCount(length);
-                f.TrailingBytes = length - 4096 - f.Rows * h.RowBytes;
+                f.TrailingBytes = length - AvrecHeader.Size - f.Rows * h.RowBytes;
 
                 int cols = h.Columns;
                 ChannelConfig tail = h.Channels[h.ChannelCount - 1];
@@ -168,11 +168,11 @@ namespace CalviNex.Core.Logging
                 {
                     AvsumHeader sh = AvsumHeader.ReadFile(summaryPath);
                     long needRecords = (f.Rows + sh.RowsPerRecord - 1) / sh.RowsPerRecord;
-                    long expected = 256 + needRecords * sh.RecordBytes;
+                    long expected = AvsumHeader.Size + needRecords * sh.RecordBytes;
                     long actual = new FileInfo(summaryPath).Length;
                     if (sh.SessionId != f.Header.SessionId || sh.FileSequence != f.Header.FileSequence)
                         f.SummaryProblem = "header mismatch";
-                    else if (actual < expected && (expected - actual) % sh.RecordBytes == 0 && actual >= 256)
+                    else if (actual < expected && (expected - actual) % sh.RecordBytes == 0 && actual >= AvsumHeader.Size)
                         f.SummaryNote = "short by " + ((expected - actual) / sh.RecordBytes) + " records (crash or open file)";
                     else if (actual != expected)
                         f.SummaryProblem = "size " + actual + " != expected " + expected;

@@ -170,7 +170,7 @@ namespace CalviNex.Core.Logging
                     if (ch.Type == AsyncKind.Vector)
                     {
                         if (ch.Index1 < 0) errors.Add(CoreText.Format("Cfg_Err_AsyncStart", n));
-                        if (ch.Size < 2 || ch.Size > 256) errors.Add(CoreText.Format("Cfg_Err_AsyncSize", n, 256));
+                        if (ch.Size < 2 || ch.Size > AsyncLayout.MaxVectorSize) errors.Add(CoreText.Format("Cfg_Err_AsyncSize", n, AsyncLayout.MaxVectorSize));
                     }
                     else if (ch.Index2 >= 0 && ch.Index1 < 0)
                     {
@@ -178,8 +178,8 @@ namespace CalviNex.Core.Logging
                     }
                 }
                 var columns = AsyncLayout.ColumnCount(AsyncChannels.Where(c => c != null));
-                if (columns > 1024)
-                    errors.Add(CoreText.Format("Cfg_Err_AsyncColumns", columns, 1024));
+                if (columns > AsyncLayout.MaxColumns)
+                    errors.Add(CoreText.Format("Cfg_Err_AsyncColumns", columns, AsyncLayout.MaxColumns));
             }
 
             if (errors.Count == 0)

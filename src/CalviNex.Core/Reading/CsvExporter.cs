@@ -71,7 +71,7 @@ namespace CalviNex.Core.Reading
                                 int baseIdx = i * columns;
                                 double t = buffer[baseIdx];
                                 DateTime local = file.FirstRowUtc
-                                    .AddTicks((long)Math.Round((t - file.FirstRowControllerTime) * 10_000.0))
+                                    .AddTicks((long)Math.Round((t - file.FirstRowControllerTime) * TimeSpan.TicksPerMillisecond))
                                     .ToLocalTime();
                                 line.Clear();
                                 line.Append(local.ToString(LocalTimeFormat, inv)).Append(',');
