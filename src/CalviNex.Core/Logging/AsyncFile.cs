@@ -225,8 +225,8 @@ namespace CalviNex.Core.Logging
                 int rowDoubles = AsyncHeader.FixedColumns + columns;
                 for (int first = 0; first < n; first += block)
                 {
-                    int rows2 = Math.Min(block, n - first);
-                    int need = rows2 * header.RowBytes;
+                    int blockRows = Math.Min(block, n - first);
+                    int need = blockRows * header.RowBytes;
                     int got = 0;
                     while (got < need)
                     {
@@ -234,7 +234,7 @@ namespace CalviNex.Core.Logging
                         if (k <= 0) throw new EndOfStreamException();
                         got += k;
                     }
-                    for (int r = 0; r < rows2; r++)
+                    for (int r = 0; r < blockRows; r++)
                     {
                         int baseIdx = r * rowDoubles * 8;
                         int row = first + r;

@@ -49,9 +49,9 @@ namespace CalviNex.Core.Logging
 
             foreach (XElement e in doc.Root.Elements().ToList())
             {
-                string doc1;
-                if (LoggerConfig.Descriptions.TryGetValue(e.Name.LocalName, out doc1))
-                    e.AddBeforeSelf(new XComment(CoreText.Get(doc1)));
+                string descriptionKey;
+                if (LoggerConfig.Descriptions.TryGetValue(e.Name.LocalName, out descriptionKey))
+                    e.AddBeforeSelf(new XComment(CoreText.Get(descriptionKey)));
             }
 
             doc.Root.AddFirst(new XComment(CoreText.Get("Cfg_Header")));

@@ -55,7 +55,7 @@ namespace CalviNex.Core.Reading
                         AvrecHeader file = seg.Data.Header;
                         int columns = file.Columns;
 
-                        int[] ringCol = channels.Select(c => seg.ColumnOf[c]).ToArray();
+                        int[] columnOf = channels.Select(c => seg.ColumnOf[c]).ToArray();
                         bool[] isAsync = channels.Select(c => range.Channels[c].IsAsync).ToArray();
                         int ai = 0;
                         while (ai < seg.AsyncRows.Length && seg.AsyncRows[ai] < first) ai++;
@@ -93,9 +93,9 @@ namespace CalviNex.Core.Reading
                                             if (!double.IsNaN(v)) line.Append(v.ToString("R", inv));
                                         }
                                     }
-                                    else if (ringCol[k] >= 0)
+                                    else if (columnOf[k] >= 0)
                                     {
-                                        double v = buffer[baseIdx + ringCol[k] + 1];
+                                        double v = buffer[baseIdx + columnOf[k] + 1];
                                         if (!double.IsNaN(v)) line.Append(v.ToString("R", inv));
                                     }
                                 }

@@ -201,12 +201,12 @@ namespace CalviNex.Core.Reading
             var count = times.Count;
             var total = added.Count;
             var order = Enumerable.Range(0, count).ToArray();
-            var seconds_ = times.ToArray();
-            Array.Sort(seconds_, order);
+            var sortedSeconds = times.ToArray();
+            Array.Sort(sortedSeconds, order);
             var position = new int[count];
             for (var i = 0; i < count; i++)
                 position[order[i]] = i;
-            _asyncSeconds = seconds_;
+            _asyncSeconds = sortedSeconds;
             _asyncValues = new double[total][];
             for (var c = 0; c < total; c++)
             {
@@ -286,13 +286,13 @@ namespace CalviNex.Core.Reading
                     var s = AsyncAtOrBefore(window.GridStart) + 1;
                     for (var col = 0; col < columns; col++)
                     {
-                        var b = window.GridStart + col * step;
-                        var packed = b + step;
+                        var columnStart = window.GridStart + col * step;
+                        var columnEnd = columnStart + step;
                         var lo = double.PositiveInfinity;
                         var hi = double.NegativeInfinity;
-                        var held = AsyncHeld(asyncIndex, b);
+                        var held = AsyncHeld(asyncIndex, columnStart);
                         if (!double.IsNaN(held)) { lo = hi = held; }
-                        while (s < _asyncSeconds.Length && _asyncSeconds[s] < packed)
+                        while (s < _asyncSeconds.Length && _asyncSeconds[s] < columnEnd)
                         {
                             var value = _asyncValues[asyncIndex][s];
                             if (!double.IsNaN(value))
