@@ -4,7 +4,7 @@ using MathNet.Numerics.IntegralTransforms;
 
 namespace CalviNex.Core.Analysis
 {
-    /// <summary>One window function of the mobile FFT "Window" menu (DESIGN.md §12.2).</summary>
+    /// <summary>One window function of the mobile FFT "Window" menu.</summary>
     public enum FftWindow
     {
         None,

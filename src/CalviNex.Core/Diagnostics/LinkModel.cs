@@ -15,7 +15,7 @@ namespace CalviNex.Core.Diagnostics
     }
 
     /// <summary>
-    /// Narrow-read link model (DESIGN.md §13.4): milliseconds for one poll chunk as a
+    /// Narrow-read link model: milliseconds for one poll chunk as a
     /// function of row count and column count, fit from the read-size sweep. Fixed overhead
     /// plus a per-byte slope.
     /// </summary>
@@ -71,7 +71,7 @@ namespace CalviNex.Core.Diagnostics
     }
 
     /// <summary>A computed row of the mobile <c>Capacity</c> table — one per requested period.
-    /// The same shape feeds the §11.3 detail pane ("Why") and the statistics report.</summary>
+    /// The same shape feeds the detail pane ("Why") and the statistics report.</summary>
     public sealed class CapacityRow
     {
         public double PeriodMs;
@@ -88,8 +88,8 @@ namespace CalviNex.Core.Diagnostics
     }
 
     /// <summary>Throughput arithmetic shared by the standalone rebuild of the mobile sweep
-    /// tool and the pre-acquisition estimate: measured numbers vs. this model (DESIGN.md
-    /// §13.4), so the restyled tool and the acquisition estimate agree by construction.</summary>
+    /// tool and the pre-acquisition estimate: measured numbers vs. this model,
+    /// so the restyled tool and the acquisition estimate agree by construction.</summary>
     public static class ThroughputModel
     {
         /// <summary>One <c>FillArray</c> chunk must fit the array with the read completing
@@ -103,8 +103,8 @@ namespace CalviNex.Core.Diagnostics
         /// <summary>One full appended column: <c>(channels + 1)</c> eight-byte samples.</summary>
         public static double RowBytes(int channels) => (channels + 1) * 8.0;
 
-        /// <summary>Bytes the controller must sustain for a configuration (§13.4:
-        /// <c>DCChannels * (XARRCount - 1) * 8 / AsyncTime</c>).</summary>
+        /// <summary>Bytes the controller must sustain for a configuration
+        /// (<c>DCChannels * (XARRCount - 1) * 8 / AsyncTime</c>).</summary>
         public static double RequiredBytesPerSecond(int channels, double periodMs) =>
             RowBytes(channels) * 1000.0 / periodMs;
 

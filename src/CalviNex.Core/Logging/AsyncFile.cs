@@ -5,8 +5,8 @@ using System.Text;
 
 namespace CalviNex.Core.Logging
 {
-    /// <summary>AVAS file header — fixed 4096 bytes, same contract as AVREC
-    /// (LogProtocol §AVAS). The channel list carries each column's configuration so a
+    /// <summary>AVAS file header — fixed 4096 bytes, same contract as AVREC.
+    /// The channel list carries each column's configuration so a
     /// truncated file still names its columns; the async interval and the DC period and
     /// start time ride along for self-description.</summary>
     public sealed class AsyncHeader

@@ -5,8 +5,8 @@ using System.Text;
 
 namespace CalviNex.Core.Logging
 {
-    /// <summary>File header for one AVREC recording, fixed at 4096 bytes
-    /// (LogProtocol §AVREC). The channel list in the header describes the recorded
+    /// <summary>File header for one AVREC recording, fixed at 4096 bytes.
+    /// The channel list in the header describes the recorded
     /// column set so a truncated file still identifies its columns.</summary>
     public sealed class AvrecHeader
     {
@@ -30,7 +30,7 @@ namespace CalviNex.Core.Logging
         public int RowBytes { get { return Columns * 8; }}
 
         /// <summary>Header bytes needed for this channel list. The header is a fixed
-        /// 4096-byte contract (LogProtocol §AVRC) and every channel entry persists two
+        /// 4096-byte contract and every channel entry persists two
         /// strings, so a sizeable selection can outgrow it; then this throws with the size needed.</summary>
         public static int MeasureSize(IList<ChannelConfig> channels)
         {

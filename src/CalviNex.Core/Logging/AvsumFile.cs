@@ -4,7 +4,7 @@ using System.Text;
 
 namespace CalviNex.Core.Logging
 {
-    /// <summary>File header for one AVSUM summary (LogProtocol §AVSUM), fixed at 256 bytes.</summary>
+    /// <summary>File header for one AVSUM summary, fixed at 256 bytes.</summary>
     public sealed class AvsumHeader
     {
         public const int Size = 256;

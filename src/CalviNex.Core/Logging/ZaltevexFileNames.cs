@@ -5,7 +5,7 @@ using System.IO;
 namespace CalviNex.Core.Logging
 {
     /// <summary>Path scheme: <c>&lt;root&gt;/YYYY-MM-DD/ZaltevexLogData_MM-dd_HH[-mm[-ss]]&lt;.record|.summary|.async&gt;</c>
-    /// (LogProtocol §Time zones and file naming). Time precision is trimmed to whole
+    /// Time precision is trimmed to whole
     /// rotate periods; a name already taken by any file of the set gets a numeric suffix.</summary>
     public static class ZaltevexFileNames
     {

@@ -4,7 +4,7 @@ namespace CalviNex.Core.Reading
 {
     /// <summary>
     /// Per-channel summary of a column range, as stored in the driver's <c>MinMaxArray</c>
-    /// (DESIGN.md §10.4 second read mode: constant-time reads for usable Y autoscaling).
+    /// (second read mode: constant-time reads for usable Y autoscaling).
     /// </summary>
     public struct ChannelStats
     {
@@ -14,7 +14,7 @@ namespace CalviNex.Core.Reading
         public long Count;
     }
 
-    /// <summary>Read modes of <c>GetPutArrayMultiChannelRange</c> (DESIGN.md §10.4).</summary>
+    /// <summary>Read modes of <c>GetPutArrayMultiChannelRange</c>.</summary>
     public enum RangeReadMode
     {
         /// <summary>Final mode: skip the per-row work the selected channels do not need.</summary>

@@ -7,7 +7,7 @@ using CalviNex.Core.Logging;
 
 namespace CalviNex.Core.Reading;
 
-/// <summary>What one folder scan found (Log Browse B-1 source of truth).</summary>
+/// <summary>What one folder scan found.</summary>
 public sealed class RecordedFile
 {
     public string Path;
@@ -158,7 +158,7 @@ internal sealed class AvsumReader : IDisposable
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
 
-    /// <summary>Copy records [first, first+count), layout-major [ch][Min|Avg|Max] doubles, into dest[].</summary>
+    /// <summary>Copy records [first, first+count), layout-major [ch][Min|Max|Mean] doubles, into dest[].</summary>
     public void ReadRecords(long first, int count, double[] dest)
         => _view.ReadArray(AvsumHeader.Size + first * _recordBytes, dest, 0, count * ChannelCount * 3);
 
