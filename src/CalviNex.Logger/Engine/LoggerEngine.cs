@@ -426,7 +426,7 @@ namespace CalviNex.Logger.Engine
                 throw new StartRefusedException(Loc.Format("Log_Refuse_Variables", string.Join(", ", invalid)));
 
             int rows = expressions.Count;
-            if (rows > 24) throw new StartRefusedException(Loc.Format("Log_Refuse_Rows", rows, 24));
+            if (rows > AcsClient.MaxDcRows) throw new StartRefusedException(Loc.Format("Log_Refuse_Rows", rows, AcsClient.MaxDcRows));
 
             if (cfg.HasAsync)
             {
@@ -437,7 +437,7 @@ namespace CalviNex.Logger.Engine
 
             int xarrsize = _acs.ReadXarrsize();
             int ring = xarrsize / rows;
-            if (ring < 880)
+            if (ring < DcReadChunk.MinRingColumns)
                 throw new StartRefusedException(Loc.Format("Log_Refuse_Xarr", xarrsize, ring));
 
             if (_acs.IsDcRunning())

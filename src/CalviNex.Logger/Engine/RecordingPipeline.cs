@@ -13,7 +13,7 @@ namespace CalviNex.Logger.Engine
     internal sealed class SampleBlock
     {
         /// <summary>Controller timestamps travel with the block: the writer does not own the acquisition clock and must not guess it.</summary>
-        public readonly double[] Data = new double[10560];
+        public readonly double[] Data = new double[DcReadChunk.MaxDoubles];
         public int Rows;
         public long FirstIndex;
         public DateTime StampUtc;
@@ -311,7 +311,6 @@ namespace CalviNex.Logger.Engine
         {
             if (_session == null || b.Rows <= 0) return;
             var session = _session;
-            int columns = session.Columns;
 
             int skipFront = 0;
             if (b.FirstIndex < _expectedIndex)
