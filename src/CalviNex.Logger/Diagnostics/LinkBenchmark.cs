@@ -72,9 +72,9 @@ namespace CalviNex.Logger.Diagnostics
                     throw new BenchmarkRefusedException(Loc.Str("Net_Bench_NoChannels"));
                 }
 
-                if (r.Rows > 24)
+                if (r.Rows > AcsClient.MaxDcRows)
                 {
-                    throw new BenchmarkRefusedException(Loc.Format("Log_Refuse_Rows", r.Rows, 24));
+                    throw new BenchmarkRefusedException(Loc.Format("Log_Refuse_Rows", r.Rows, AcsClient.MaxDcRows));
                 }
 
                 var bad = acs.FindInvalidVariables(s.DcVariables.Skip(1));
@@ -92,7 +92,7 @@ namespace CalviNex.Logger.Diagnostics
 
                 // Fill the ring past the largest read before timing reads: a read straddling the
                 // still-empty tail of the ring is cheaper than a real one and would bias the gradient.
-                int fill = (int)Math.Ceiling(sizes.Max() * (double)s.PeriodMs) + 300;
+                int fill = (int)Math.Ceiling(sizes.Max() * s.PeriodMs) + 300;
                 var polls = PlanPolls(s, r);
                 plan.TotalMs = fill + 6000 + sizes.Count * ItemMs
                                + polls.Where(p => !p.BufferShort).Sum(p => (double)PollCount(p.IntervalMs) * p.IntervalMs)
@@ -125,8 +125,7 @@ namespace CalviNex.Logger.Diagnostics
                     foreach (int cols in sizes)
                     {
                         plan.Step(Loc.Format("Net_Bench_Size", cols, r.Rows * cols * 8.0 / 1000), ItemMs);
-                        int c = cols;   // capture a copy in the loop variable for the lambda
-                        r.Sizes.Add(new ReadSizeResult { Rows = r.Rows, Columns = c, Ms = Time(ct, () => acs.ReadColumns(ArrayName, r.Rows, 0, c - 1)) });
+                        r.Sizes.Add(new ReadSizeResult { Rows = r.Rows, Columns = cols, Ms = Time(ct, () => acs.ReadColumns(ArrayName, r.Rows, 0, cols - 1)) });
                     }
 
                     MeasurePolls(acs, r, polls, plan, ct);
@@ -280,7 +279,7 @@ namespace CalviNex.Logger.Diagnostics
             var budget = new Stopwatch();
             budget.Start();
             var sw = new Stopwatch();
-            while (budget.ElapsedMilliseconds < 3000 || samples.Count < MinSamples)
+            while (budget.ElapsedMilliseconds < ItemMs || samples.Count < MinSamples)
             {
                 ct.ThrowIfCancellationRequested();
                 sw.Restart();
