@@ -81,8 +81,8 @@ namespace CalviNex.Logger
             networkPage.Initialize(
                 () =>
                 {
-                    string source;
-                    return app.SummaryConfig(out source);
+                    string error;
+                    return app.SummaryConfig(out error);
                 },
                 app.EventLog,
                 System.IO.Path.Combine(
@@ -233,9 +233,9 @@ namespace CalviNex.Logger
 
         private void RefreshSummary()
         {
-            string source;
-            LoggerConfig config = _app.SummaryConfig(out source);
-            dashboardPage.ShowConfig(config, source);
+            string error;
+            LoggerConfig config = _app.SummaryConfig(out error);
+            dashboardPage.ShowConfig(config, error);
         }
 
         // ---- navigation ---------------------------------------------------
