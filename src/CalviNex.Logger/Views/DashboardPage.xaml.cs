@@ -140,7 +140,7 @@ namespace CalviNex.Logger.Views
                 return;
             }
 
-            runTimeValue.Text = _lastRunTime is TimeSpan tm ? RunTimeText! : "-";
+            runTimeValue.Text = _lastRunTime is TimeSpan ? RunTimeText! : "-";
             ShowRotation(s, active);
 
             rowsValue.Text = everRan ? s.RowsWritten.ToString("N0") : "-";
@@ -158,7 +158,7 @@ namespace CalviNex.Logger.Views
                 : "-";
             SetBadge(lostBadge, lostBadgeText, everRan, s.LostSamples > 0, "Dash_Badge_Lost");
 
-            bool liteError = s.WriteErrors > 0 || s.DroppedSamples > 0;
+            bool writeFailed = s.WriteErrors > 0 || s.DroppedSamples > 0;
             writeErrValue.Text = everRan ? s.WriteErrors.ToString("N0") : "-";
             writeNote.Text = Loc.Format("Dash_Fmt_LastError", s.LastError ?? Loc.Str("Dash_None"));
             writeNote.ToolTip = s.LastError;
@@ -166,7 +166,7 @@ namespace CalviNex.Logger.Views
                 writeNote.Foreground = StatusPalette.ErrorBrush;
             else
                 writeNote.ClearValue(TextBlock.ForegroundProperty);
-            SetBadge(writeBadge, writeBadgeText, everRan, liteError, "Dash_Badge_Error");
+            SetBadge(writeBadge, writeBadgeText, everRan, writeFailed, "Dash_Badge_Error");
 
             ShowPolls(s, polls);
             ShowBuffer(s, everRan, active);
@@ -222,10 +222,10 @@ namespace CalviNex.Logger.Views
             }
             var left = to - DateTime.Now;
             if (left < TimeSpan.Zero) left = TimeSpan.Zero;
-            string now = left.TotalHours >= 1
+            string countdown = left.TotalHours >= 1
                 ? string.Format("{0}:{1:00}:{2:00}", (int)left.TotalHours, left.Minutes, left.Seconds)
                 : string.Format("{0:00}:{1:00}", left.Minutes, left.Seconds);
-            rotateInText.Text = Loc.Format("Dash_Fmt_RotateIn", now);
+            rotateInText.Text = Loc.Format("Dash_Fmt_RotateIn", countdown);
             rotateNextText.Text = Loc.Format("Dash_Fmt_Next", to);
             SetBar(rotateDone, rotateLeft, (DateTime.Now - from).TotalSeconds / (to - from).TotalSeconds);
         }
@@ -333,15 +333,15 @@ namespace CalviNex.Logger.Views
             bool showGap = everRan && hasReads && bufferMs > 0;
             bool showLoad = everRan && hasReads && s.PollIntervalMs > 0;
             double bytesPerRead;
-            double bytesPerReadever = _columns > 0 && s.RingColumns > 0
+            double bytesPerChunk = _columns > 0 && s.RingColumns > 0
                 ? (double)_columns * DcReadChunk.Columns(_columns, s.RingColumns) * 8 : 0;
-            bool showReadSize = RecentReadSize(s, active, out bytesPerRead) && everRan && bytesPerReadever > 0;
+            bool showReadSize = RecentReadSize(s, active, out bytesPerRead) && everRan && bytesPerChunk > 0;
 
             readSizeText.Text = showReadSize
                 ? Loc.Format("Dash_Fmt_ReadSize",
-                    bytesPerRead / 1000, bytesPerReadever / 1000)
+                    bytesPerRead / 1000, bytesPerChunk / 1000)
                 : "-";
-            SetBar(readSizeDone, readSizeLeft, showReadSize ? bytesPerRead / bytesPerReadever : 0);
+            SetBar(readSizeDone, readSizeLeft, showReadSize ? bytesPerRead / bytesPerChunk : 0);
 
             maxGapText.Text = showGap
                 ? Loc.Format("Dash_Fmt_MaxGapVsRing", maxIntervalMs, bufferMs)
@@ -649,7 +649,7 @@ namespace CalviNex.Logger.Views
 
         void ShowIntervalRange()
         {
-            double min = double.NaN, max = double.NaN, maxRead = 0;
+            double min = double.NaN, max = double.NaN, readSum = 0;
             int reads = 0;
             if (_rangeSeconds == 0)
             {
@@ -657,7 +657,7 @@ namespace CalviNex.Logger.Views
                 {
                     min = MinOf(min, b.IntervalMin);
                     max = MaxOf(max, b.Interval);
-                    maxRead += b.ReadSum;
+                    readSum += b.ReadSum;
                     reads += b.ReadCount;
                 }
             }
@@ -668,7 +668,7 @@ namespace CalviNex.Logger.Views
                 {
                     min = MinOf(min, _raw[i].IntervalMin);
                     max = MaxOf(max, _raw[i].Interval);
-                    maxRead += _raw[i].ReadSum;
+                    readSum += _raw[i].ReadSum;
                     reads += _raw[i].ReadCount;
                 }
             }
@@ -679,7 +679,7 @@ namespace CalviNex.Logger.Views
                 return;
             }
 
-            rangeText.Text = Loc.Format("Dash_Fmt_IntervalRange", min, max, maxRead / reads);
+            rangeText.Text = Loc.Format("Dash_Fmt_IntervalRange", min, max, readSum / reads);
             rangePill.Visibility = Visibility.Visible;
         }
 
@@ -713,7 +713,7 @@ namespace CalviNex.Logger.Views
             cfgSampling.Text = Loc.Format(
                 "Dash_Fmt_SamplingShort", cfg.EffectivePeriodMs, rateHz);
             cfgChannelCount.Text = Loc.Format(
-                "Dash_Fmt_ChannelsShort", _columns, 24);
+                "Dash_Fmt_ChannelsShort", _columns, LoggerConfig.MaxTotalChannels);
             cfgEstimate.Text = Loc.Format("Dash_Fmt_PerHour", bytesPerHour / BytesPerGb);
             cfgRotate.Text = Loc.Format("Dash_Fmt_Minutes", cfg.FileRotateMinutes);
             int asyncCh = cfg.HasAsync
@@ -819,15 +819,15 @@ namespace CalviNex.Logger.Views
         void RebuildEvents()
         {
             _eventsStale = false;
-            int all = 0, warn = 0, error = 0;
+            int info = 0, warn = 0, error = 0;
             foreach (var row in _events!)
             {
                 if (row.Entry.Level == LogLevel.Error) error++;
                 else if (row.Entry.Level == LogLevel.Warn) warn++;
-                else all++;
+                else info++;
             }
-            chipAll.Content = Loc.Format("Dash_Chip_All", all + warn + error);
-            chipInfo.Content = Loc.Format("Dash_Chip_Info", all);
+            chipAll.Content = Loc.Format("Dash_Chip_All", info + warn + error);
+            chipInfo.Content = Loc.Format("Dash_Chip_Info", info);
             chipWarn.Content = Loc.Format("Dash_Chip_Warn", warn);
             chipError.Content = Loc.Format("Dash_Chip_Error", error);
 
