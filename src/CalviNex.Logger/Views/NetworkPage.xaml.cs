@@ -38,8 +38,8 @@ namespace CalviNex.Logger.Views
         const int AxisDivisions = 5;
 
         static readonly TimeSpan LiveInterval = TimeSpan.FromSeconds(1);
-        static readonly double OkLoad = Load(2);
-        static readonly double RiskLoad = Load(1.4285714285714286);
+        static readonly double OkLoad = Load(ThroughputModel.OkHeadroom);
+        static readonly double RiskLoad = Load(ThroughputModel.RiskHeadroom);
         static readonly double[] NiceSteps = { 1, 2, 2.5, 4, 5, 6, 8, 10 };
 
         readonly VisibilityPollingTimer _liveTimer;
@@ -631,19 +631,19 @@ namespace CalviNex.Logger.Views
 
             if (nic is { Found: true })
             {
-                long eCur = s.RxErrors - _first.RxErrors, eNew = s.RxDiscards - _first.RxDiscards;
-                long tCur = s.TxErrors - _first.TxErrors, tNew = s.TxDiscards - _first.TxDiscards;
-                _nicErrors = eCur + tCur;
-                errorValue.Text = (eCur + tCur).ToString("N0");
-                errorNote.Text = Loc.Format("Net_Fmt_ErrorNote", eCur, tCur, eNew + tNew);
-                errorLamp.Fill = eCur + tCur > 0 ? StatusPalette.ErrorBrush
-                    : eNew + tNew > 0 ? StatusPalette.BusyBrush : StatusPalette.OkBrush;
+                long rxErrors = s.RxErrors - _first.RxErrors, rxDiscards = s.RxDiscards - _first.RxDiscards;
+                long txErrors = s.TxErrors - _first.TxErrors, txDiscards = s.TxDiscards - _first.TxDiscards;
+                _nicErrors = rxErrors + txErrors;
+                errorValue.Text = (rxErrors + txErrors).ToString("N0");
+                errorNote.Text = Loc.Format("Net_Fmt_ErrorNote", rxErrors, txErrors, rxDiscards + txDiscards);
+                errorLamp.Fill = rxErrors + txErrors > 0 ? StatusPalette.ErrorBrush
+                    : rxDiscards + txDiscards > 0 ? StatusPalette.BusyBrush : StatusPalette.OkBrush;
             }
 
-            long r = s.TcpResent - _first.TcpResent, snd = s.TcpSent - _first.TcpSent;
-            resentValue.Text = r.ToString("N0");
-            resentNote.Text = Loc.Format("Net_Fmt_ResentNote", snd, snd > 0 ? r * BarMax / snd : 0.0);
-            resentLamp.Fill = r > 0 ? StatusPalette.BusyBrush : StatusPalette.OkBrush;
+            long resent = s.TcpResent - _first.TcpResent, sent = s.TcpSent - _first.TcpSent;
+            resentValue.Text = resent.ToString("N0");
+            resentNote.Text = Loc.Format("Net_Fmt_ResentNote", sent, sent > 0 ? resent * BarMax / sent : 0.0);
+            resentLamp.Fill = resent > 0 ? StatusPalette.BusyBrush : StatusPalette.OkBrush;
 
             if (s.InterruptPct is { } irq)
             {
