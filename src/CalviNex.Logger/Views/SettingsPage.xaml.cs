@@ -38,7 +38,7 @@ namespace CalviNex.Logger.Views
 
         private static readonly double[] PeriodChoicesMs = { 0.5, 1, 2 };
 
-        private const int ChannelLimit = 24;   // TIME 포함
+        private const int ChannelLimit = LoggerConfig.MaxTotalChannels;   // TIME 포함
 
         private string _path;
         private string _savedSignature;     // 디스크에 저장된 설정의 지문; null이면 비교하지 않는다
@@ -846,7 +846,7 @@ namespace CalviNex.Logger.Views
 
             var rows = _async.ToConfig().Where(c => !string.IsNullOrWhiteSpace(c.Variable)).ToList();
             int columns = AsyncLayout.ColumnCount(rows);
-            const int maxColumns = 1024;
+            const int maxColumns = AsyncLayout.MaxColumns;
 
             if (rows.Count == 0)
             {
@@ -978,7 +978,7 @@ namespace CalviNex.Logger.Views
             {
                 long bytes = await System.Threading.Tasks.Task.Run(() => CalviNex.Logger.Services.DataFolderUsage.Bytes(folder));
                 if (run != _usageRun) return;
-                _usageGb = bytes / (1024.0 * 1024 * 1024);
+                _usageGb = bytes / Services.DataFolderUsage.BytesPerGb;
             }
             catch (Exception ex)
             {
