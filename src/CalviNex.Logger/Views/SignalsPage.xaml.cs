@@ -229,8 +229,8 @@ namespace CalviNex.Logger.Views {
                 if (info.Channels != _asyncChannels) BuildAsyncLines(info.Channels);
                 _asyncLatest = info;
             }
-            var l = _asyncLatest;
-            var hasLast = l != null && l.Channels.Length > 0;
+            var latest = _asyncLatest;
+            var hasLast = latest != null && latest.Channels.Length > 0;
             var hasSession = _info != null && _info.Generation > 0 || active;
             asyncNote.Text = hasLast ? "" : Loc.Str(hasSession ? "Sig_AsyncOff" : "Sig_NoData");
             if (!hasLast) {
@@ -240,10 +240,10 @@ namespace CalviNex.Logger.Views {
             }
 
             // 轮询停了：整个显示降到闲置灰，而不是还挂着"正常"
-            var hasPass = l.Seq > 0;
+            var hasPass = latest.Seq > 0;
             var late = active && hasPass
-                && (DateTime.UtcNow - l.Utc).TotalMilliseconds > LateIntervals * l.IntervalMs;
-            asyncHead.Text = Loc.Format("Sig_Fmt_AsyncHead", l.IntervalMs, l.Values.Length, hasPass ? l.ReadMs : 0.0);
+                && (DateTime.UtcNow - latest.Utc).TotalMilliseconds > LateIntervals * latest.IntervalMs;
+            asyncHead.Text = Loc.Format("Sig_Fmt_AsyncHead", latest.IntervalMs, latest.Values.Length, hasPass ? latest.ReadMs : 0.0);
 
             var brush = !active ? StatusPalette.IdleBrush : late ? StatusPalette.BusyBrush : StatusPalette.OkBrush;
             asyncState.Text = Loc.Str(!active ? "Sig_St_Stopped" : late ? "Sig_St_Late" : "Sig_St_Ok");
@@ -253,27 +253,27 @@ namespace CalviNex.Logger.Views {
 
             if (_asyncTextsStale) { _asyncTextsStale = false; foreach (var line in _asyncLines) ClearLine(line); }
             foreach (var line in _asyncLines) {
-                if (!line.IsVector) { SetLine(line, l, hasPass, late); continue; }
+                if (!line.IsVector) { SetLine(line, latest, hasPass, late); continue; }
                 var good = 0;
-                foreach (var child in line.Children) { SetLine(child, l, hasPass, late); if (hasPass && !double.IsNaN(l.Values[child.Column])) good++; }
+                foreach (var child in line.Children) { SetLine(child, latest, hasPass, late); if (hasPass && !double.IsNaN(latest.Values[child.Column])) good++; }
                 if (!hasPass) { line.Set("", "", "", "", "", null, null); continue; }
-                var vb = late ? StatusPalette.BusyBrush : good == line.Size ? StatusPalette.OkBrush : StatusPalette.ErrorBrush;
-                var vs = late ? Loc.Str("Sig_St_Late") : good == 0 ? Loc.Str("Sig_St_Failed") : Loc.Format("Sig_Fmt_VectorOk", good, line.Size);
-                line.Set("", "", "", "", vs, late ? Loc.Str("Sig_St_Late_Tip") : null, vb);
+                var vectorBrush = late ? StatusPalette.BusyBrush : good == line.Size ? StatusPalette.OkBrush : StatusPalette.ErrorBrush;
+                var vectorStatus = late ? Loc.Str("Sig_St_Late") : good == 0 ? Loc.Str("Sig_St_Failed") : Loc.Format("Sig_Fmt_VectorOk", good, line.Size);
+                line.Set("", "", "", "", vectorStatus, late ? Loc.Str("Sig_St_Late_Tip") : null, vectorBrush);
             }
         }
 
-        private static void SetLine(AsyncLine line, AsyncLatest l, bool hasPass, bool late) {
+        private static void SetLine(AsyncLine line, AsyncLatest latest, bool hasPass, bool late) {
             var dash = Number(double.NaN);
             if (!hasPass) { line.Set(dash, dash, dash, dash, "", null, null); return; }
 
             var col = line.Column;
-            var v = l.Values[col];
-            var bf = double.IsNaN(v);
-            var b = late ? StatusPalette.BusyBrush : bf ? StatusPalette.ErrorBrush : StatusPalette.OkBrush;
-            line.Set(Number(v), Number(l.Min[col]), Number(l.Max[col]), Number(l.Mean[col]),
-                     Loc.Str(late ? "Sig_St_Late" : bf ? "Sig_St_Failed" : "Sig_St_Ok"),
-                     late ? Loc.Str("Sig_St_Late_Tip") : null, b);
+            var v = latest.Values[col];
+            var failed = double.IsNaN(v);
+            var brush = late ? StatusPalette.BusyBrush : failed ? StatusPalette.ErrorBrush : StatusPalette.OkBrush;
+            line.Set(Number(v), Number(latest.Min[col]), Number(latest.Max[col]), Number(latest.Mean[col]),
+                     Loc.Str(late ? "Sig_St_Late" : failed ? "Sig_St_Failed" : "Sig_St_Ok"),
+                     late ? Loc.Str("Sig_St_Late_Tip") : null, brush);
         }
 
         private static void ClearLine(AsyncLine line) {
@@ -340,7 +340,7 @@ namespace CalviNex.Logger.Views {
             public event PropertyChangedEventHandler PropertyChanged;
 
             internal void Set(double last, double min, double max, double mean, IList<double> trend) {
-                Func<double, string> format = IsFixed ? (Func<double, string>)Elapsed : Number;
+                Func<double, string> format = IsFixed ? Elapsed : Number;
                 Last = format(last);
                 Min = format(min);
                 Max = format(max);
