@@ -206,7 +206,7 @@ namespace CalviNex.Logger
 
             dashboardPage.Update(status, active, stateText, lampBrush, _newPolls,
                                   rail.SelectedIndex == PageDashboard);
-            statePill.Background = StatusPalette.Tint(lampBrush, 36);
+            statePill.Background = StatusPalette.Tint(lampBrush, StatusPalette.TintAlpha);
             runTimeText.Text = dashboardPage.RunTimeText;
             runTimeText.Visibility = dashboardPage.RunTimeText.Length > 0
                                      ? Visibility.Visible : Visibility.Collapsed;

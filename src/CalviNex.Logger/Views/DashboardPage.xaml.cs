@@ -187,7 +187,7 @@ namespace CalviNex.Logger.Views
         {
             badge.Visibility = everRan ? Visibility.Visible : Visibility.Hidden;
             var brush = bad ? StatusPalette.ErrorBrush : StatusPalette.OkBrush;
-            badge.Background = StatusPalette.Tint(brush, 36);
+            badge.Background = StatusPalette.Tint(brush, StatusPalette.TintAlpha);
             text.Foreground = brush;
             text.Text = bad ? "! " + Loc.Str(badKey) : "✓ " + Loc.Str("Net_Level_Ok");
         }

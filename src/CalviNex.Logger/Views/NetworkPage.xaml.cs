@@ -458,7 +458,7 @@ namespace CalviNex.Logger.Views
                         Recommended  = x.Rec == null ? "—" : Loc.Str(x.Rec),
                         Verdict      = text,
                         Brush        = brush,
-                        BadgeBack    = x.Level != null || toChange ? StatusPalette.Tint(brush, 36) : Brushes.Transparent,
+                        BadgeBack    = x.Level != null || toChange ? StatusPalette.Tint(brush, StatusPalette.TintAlpha) : Brushes.Transparent,
                         ToChange     = toChange,
                     };
                 })
@@ -1075,7 +1075,7 @@ namespace CalviNex.Logger.Views
                     Max        = ok ? string.Format(ci, "{0:F2}", p.Ms.Max) : "-",
                     Verdict    = ok ? string.Format(ci, "{0:0.0} %", load) : Loc.Str("Net_Poll_BufferShort"),
                     Brush      = brush,
-                    BadgeBack  = StatusPalette.Tint(brush, 36),
+                    BadgeBack  = StatusPalette.Tint(brush, StatusPalette.TintAlpha),
                 };
             }).ToList();
             pollEmpty.Visibility = r.Polls.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -1097,7 +1097,7 @@ namespace CalviNex.Logger.Views
                                                : string.Format(ci, "{0:0.0} %", load);
             loadValue.Foreground = brush;
             loadNeed.Text = string.Format(ci, "{0:N0} kB/s", t.RequiredBytesPerSecond / 1000.0);
-            loadPill.Background = StatusPalette.Tint(brush, 36);
+            loadPill.Background = StatusPalette.Tint(brush, StatusPalette.TintAlpha);
             loadValue.ToolTip = LevelText(t.Level) + " · " + LegendText();
 
             loadNeed.ToolTip = Loc.Format("Net_Fmt_CellTip",

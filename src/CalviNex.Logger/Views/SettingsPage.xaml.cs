@@ -696,7 +696,7 @@ namespace CalviNex.Logger.Views
         {
             text.Text = value;
             text.Foreground = brush;
-            pill.Background = StatusPalette.Tint(brush, 36);
+            pill.Background = StatusPalette.Tint(brush, StatusPalette.TintAlpha);
             pill.ToolTip = tip;
             pill.Visibility = Visibility.Visible;
         }
@@ -861,7 +861,7 @@ namespace CalviNex.Logger.Views
             if (columns > maxColumns)
             {
                 asyncColumnsText.Foreground = StatusPalette.ErrorBrush;
-                asyncColumnsPill.Background = StatusPalette.Tint(StatusPalette.ErrorBrush, 36);
+                asyncColumnsPill.Background = StatusPalette.Tint(StatusPalette.ErrorBrush, StatusPalette.TintAlpha);
             }
             else
             {
@@ -1049,7 +1049,7 @@ namespace CalviNex.Logger.Views
                                      : CheckState == CheckState.Bad ? StatusPalette.ErrorBrush
                                      : StatusPalette.IdleBrush;
             /// <summary>검사 칸의 배경(빛깔 36/255)</summary>
-            public Brush CheckBack => StatusPalette.Tint(CheckBrush, 36);
+            public Brush CheckBack => StatusPalette.Tint(CheckBrush, StatusPalette.TintAlpha);
 
             public void SetCheck(CheckState state)
             {

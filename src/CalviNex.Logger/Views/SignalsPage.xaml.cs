@@ -248,7 +248,7 @@ namespace CalviNex.Logger.Views {
             var brush = !active ? StatusPalette.IdleBrush : late ? StatusPalette.BusyBrush : StatusPalette.OkBrush;
             asyncState.Text = Loc.Str(!active ? "Sig_St_Stopped" : late ? "Sig_St_Late" : "Sig_St_Ok");
             asyncLamp.Fill = brush;
-            asyncPill.Background = StatusPalette.Tint(brush, 36);
+            asyncPill.Background = StatusPalette.Tint(brush, StatusPalette.TintAlpha);
             asyncPill.Visibility = hasPass ? Visibility.Visible : Visibility.Collapsed;
 
             if (_asyncTextsStale) { _asyncTextsStale = false; foreach (var line in _asyncLines) ClearLine(line); }
@@ -378,7 +378,7 @@ namespace CalviNex.Logger.Views {
                 if (value == Value && min == Min && max == Max && mean == Mean && status == Status && tip == StatusTip && brush == StatusBrush) return;
                 Value = value; Min = min; Max = max; Mean = mean;
                 Status = status; StatusTip = tip;
-                if (brush != StatusBrush) { StatusBrush = brush; StatusBack = brush == null ? null : StatusPalette.Tint(brush, 36); }
+                if (brush != StatusBrush) { StatusBrush = brush; StatusBack = brush == null ? null : StatusPalette.Tint(brush, StatusPalette.TintAlpha); }
                 var h = PropertyChanged;
                 if (h != null) foreach (var n in Names) h(this, new PropertyChangedEventArgs(n));
             }
