@@ -89,20 +89,20 @@ namespace Chart.SciChartBackend
             // A chord's maximum distance from its arc is r(1 - cos(step / 2)); for a tiny ratio the
             // square-root approximation avoids a cosine too close to 1 to resolve.
             double ratio = tolerance / radius;
-            double halfStep = ratio >= 1 ? Math.PI / 2
+            double step = ratio >= 1 ? Math.PI / 2
                 : ratio < 1e-4 ? Math.Sqrt(8 * ratio)
                 : 2 * Math.Acos(1 - ratio);
-            if (halfStep > Math.PI / 2)
-                halfStep = Math.PI / 2;
+            if (step > Math.PI / 2)
+                step = Math.PI / 2;
 
-            if (!(halfStep > 0))
+            if (!(step > 0))
                 return MaxSegments;
 
-            double cap = Math.Ceiling(sweep / halfStep);
-            if (cap > MaxSegments)
+            double count = Math.Ceiling(sweep / step);
+            if (count > MaxSegments)
                 return MaxSegments + 1;
 
-            return Math.Max(minimum, (int)cap);
+            return Math.Max(minimum, (int)count);
         }
 
         private static void AppendRange(PointBuffer buffer, double cx, double cy, double radius, double startDeg, double sweepDeg, int segments, bool skipFirst)

@@ -303,13 +303,13 @@ namespace Chart.SciChartBackend
                 if (!_hasBounds || shape.MinY < _minY) _minY = shape.MinY;
                 if (!_hasBounds || shape.MaxY > _maxY) _maxY = shape.MaxY;
                 _hasBounds = true;
-                List<int> ids;
-                if (!_byId.TryGetValue(shape.Id, out ids))
+                List<int> positions;
+                if (!_byId.TryGetValue(shape.Id, out positions))
                 {
-                    ids = new List<int>(1);
-                    _byId[shape.Id] = ids;
+                    positions = new List<int>(1);
+                    _byId[shape.Id] = positions;
                 }
-                ids.Add(_shapes.Count);
+                positions.Add(_shapes.Count);
                 _groups[shape.Group].Shapes.Add(_shapes.Count);
                 _shapes.Add(shape);
             }
@@ -433,17 +433,17 @@ namespace Chart.SciChartBackend
             if (pixels <= 0 || _shapes.Count == 0)
                 return -1;
 
-            var user = radiusPixels / pixels;
+            var radius = radiusPixels / pixels;
             var bestId = -1;
-            var bestDistance = user;
+            var bestDistance = radius;
 
             for (var i = 0; i < _shapes.Count; i++)
             {
                 var shape = _shapes[i];
                 if (shape.Id < 0 || !_groups[shape.Group].IsVisible)
                     continue;
-                if (x < shape.MinX - user || x > shape.MaxX + user ||
-                    y < shape.MinY - user || y > shape.MaxY + user)
+                if (x < shape.MinX - radius || x > shape.MaxX + radius ||
+                    y < shape.MinY - radius || y > shape.MaxY + radius)
                     continue;
 
                 var distance = Distance(shape, x, y);
