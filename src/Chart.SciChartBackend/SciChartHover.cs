@@ -148,11 +148,11 @@ public abstract class SciChartHoverBase
             IsHidden = true,
         };
 
-        var live = chart.Surface.Annotations;
-        live.Add(_vertical);
-        live.Add(_horizontal);
-        live.Add(_ring);   // over the lines, so the ring's outline shows when it sits on one
-        live.Add(_label);  // over everything
+        var annotations = chart.Surface.Annotations;
+        annotations.Add(_vertical);
+        annotations.Add(_horizontal);
+        annotations.Add(_ring);   // over the lines, so the ring's outline shows when it sits on one
+        annotations.Add(_label);  // over everything
 
         chart.Surface.MouseMove += OnMouseMove;
         chart.Surface.MouseLeave += OnMouseLeave;
@@ -519,10 +519,10 @@ internal sealed class SciChartIsometricViewport : DefaultViewportManager
         var otherLength = Convert.ToDouble(otherIntended.Max) - Convert.ToDouble(otherIntended.Min);
         var length = hi - lo;
         if (!(length > 0) || !(otherLength > 0)) return null;
-        var perPixel = pixels / length;            // pixels per data unit at the natural fit
-        var otherPerPixel = otherPixels / otherLength;
-        if (perPixel <= otherPerPixel * (1 + 1e-9)) return new DoubleRange(lo, hi);
-        var half = pixels / otherPerPixel / 2;
+        var pixelsPerUnit = pixels / length;       // pixels per data unit at the natural fit
+        var otherPixelsPerUnit = otherPixels / otherLength;
+        if (pixelsPerUnit <= otherPixelsPerUnit * (1 + 1e-9)) return new DoubleRange(lo, hi);
+        var half = pixels / otherPixelsPerUnit / 2;
         var mid = (lo + hi) / 2;
         return new DoubleRange(mid - half, mid + half);
     }
@@ -618,8 +618,8 @@ internal sealed class SciChartPointerModifier : ChartModifierBase
             return;
         }
         if (!TryToData(e.MousePoint, out var point)) return;
-        var modifier = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) == System.Windows.Input.ModifierKeys.Control;
-        if (_chart.OnPointerClicked(point.X, point.Y, modifier)) { _emptyClickPending = false; return; }
+        var control = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) == System.Windows.Input.ModifierKeys.Control;
+        if (_chart.OnPointerClicked(point.X, point.Y, control)) { _emptyClickPending = false; return; }
         // Nothing answered the click - a second click on the same spot within the system's double-click
         // time asks for the fit, a first one only remembers its spot and its tick. Without the double-click
         // setting the fit comes on the first click.

@@ -443,9 +443,9 @@ namespace Chart.SciChartBackend
             if (_legend == null)
                 return;
             _legend.Children.Clear();
-            foreach (var collection in _surface.RenderableSeries)
+            foreach (var renderable in _surface.RenderableSeries)
             {
-                var series = collection as BaseRenderableSeries;
+                var series = renderable as BaseRenderableSeries;
                 if (series == null || series.Tag == NoLegendTag)
                     continue;
 
