@@ -691,7 +691,7 @@ internal static class SciChartLines
         // The marker takes the line's own stroke colour - recreated only when the colour or the size has changed.
         var color = series.Stroke;
         if (series.PointMarker is SciChart.Charting.Visuals.PointMarkers.EllipsePointMarker e
-            && e.Fill == color && Math.Abs(((System.Windows.FrameworkElement)e).Width - size) < 0.01)
+            && e.Fill == color && Math.Abs(e.Width - size) < 0.01)
             return;
         series.PointMarker = new SciChart.Charting.Visuals.PointMarkers.EllipsePointMarker
         {

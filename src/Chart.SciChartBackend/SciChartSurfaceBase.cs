@@ -275,7 +275,7 @@ namespace Chart.SciChartBackend
 
         protected static NumericAxis NewAxis()
         {
-            var axis = new NumericAxis
+            return new NumericAxis
             {
                 AutoRange = AutoRange.Never,
                 DrawMajorBands = false,
@@ -283,7 +283,6 @@ namespace Chart.SciChartBackend
                 TextFormatting = "0.###",
                 VisibleRange = new DoubleRange(-10, 10),
             };
-            return axis;
         }
 
         protected static Style LineStyle(Color color)

@@ -45,7 +45,7 @@ namespace Chart.SciChartBackend
             fill.Freeze();
             outline.Freeze();
 
-            var box = new BoxAnnotation
+            _box = new BoxAnnotation
             {
                 // X in data values, Y in plot-area fractions: x follows the zoom, height does not.
                 CoordinateMode = AnnotationCoordinateMode.RelativeY,
@@ -60,7 +60,6 @@ namespace Chart.SciChartBackend
                 IsHidden = true,
             };
 
-            _box = box;
             chart.Surface.Annotations.Add(_box);
         }
 
