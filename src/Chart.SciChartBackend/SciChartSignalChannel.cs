@@ -79,7 +79,7 @@ namespace Chart.SciChartBackend
             {
                 _rightAxis = value;
                 // 렌더링 시리즈의 Y축을 바꾸기만 한다.
-                _series.YAxisId = value ? "RightAxis" : _chart.LeftAxisId;
+                _series.YAxisId = value ? SciChartTimeChart.RightAxisId : _chart.LeftAxisId;
             }
         }
 

@@ -70,7 +70,7 @@ namespace Chart.SciChartBackend
             {
                 _right = value;
                 // 렌더링 시리즈의 Y축을 바꾸기만 한다.
-                _series.YAxisId = value ? "RightAxis" : _leftAxisId;
+                _series.YAxisId = value ? SciChartXyChart.RightAxisId : _leftAxisId;
             }
         }
 
