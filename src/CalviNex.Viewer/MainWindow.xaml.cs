@@ -110,7 +110,7 @@ namespace CalviNex.Viewer
                 e.Cancel = true;
                 return;
             }
-            SetMenuItem(menu, "cmAdd", node.IsGroup, _settings.Channels.Count < 8);
+            SetMenuItem(menu, "cmAdd", node.IsGroup, _settings.Channels.Count < ViewerSettings.MaxChannels);
             SetMenuItem(menu, "cmRename", !node.IsGroup, true);
             SetMenuItem(menu, "cmRemove", !node.IsGroup, true);
             SetMenuItem(menu, "cmSeparator", !node.IsGroup, true);
@@ -132,11 +132,11 @@ namespace CalviNex.Viewer
 
         private void OnMenuAdd(object? sender, ItemClickEventArgs e)
         {
-            if (_settings.Channels.Count >= 8)
+            if (_settings.Channels.Count >= ViewerSettings.MaxChannels)
             {
                 // Notify instead of silently ignoring the click.
                 DXMessageBox.Show(this,
-                    Loc.Format("Msg_ChannelLimit", 8),
+                    Loc.Format("Msg_ChannelLimit", ViewerSettings.MaxChannels),
                     Title, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }

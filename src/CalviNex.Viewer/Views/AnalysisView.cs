@@ -104,13 +104,13 @@ namespace CalviNex.Viewer.Views
             records.Changed += (s, e) => RaiseChanged();
             records.StateMessage += SetState;
             lineSettings.ItemsSource = Enumerable.Range(1, 5).ToList();
-            axisSettings.ItemsSource = new[] { "Y-Left", "Y-Right" };
-            layoutCombo.ItemsSource = Enumerable.Range(1, 4).ToList();
+            axisSettings.ItemsSource = new[] { SignalRow.AxisLeft, SignalRow.AxisRight };
+            layoutCombo.ItemsSource = Enumerable.Range(1, AnalysisCharts.MaxCharts).ToList();
             signalGrid.ItemsSource = _gridRows;
             _rows.CollectionChanged += (s, e) => SyncGridRows();
-            int count = Math.Max(1, Math.Min(4, channel.ChartCount));
+            int count = Math.Max(1, Math.Min(AnalysisCharts.MaxCharts, channel.ChartCount));
             foreach (var signal in channel.Signals
-                .Where(s => s.Chart >= 1 && s.Chart <= 4))
+                .Where(s => s.Chart >= 1 && s.Chart <= AnalysisCharts.MaxCharts))
             {
                 if (signal.Chart <= count)
                 {
@@ -470,7 +470,7 @@ namespace CalviNex.Viewer.Views
         // An axis that no longer carries a signal is fitted next time data arrives.
         private void ForgetEmptyAxes()
         {
-            for (int chart = 1; chart <= 4; chart++)
+            for (int chart = 1; chart <= AnalysisCharts.MaxCharts; chart++)
             {
                 if (!_rows.Any(r => r.Chart == chart && !r.IsRight))
                 {
@@ -514,7 +514,7 @@ namespace CalviNex.Viewer.Views
             {
                 return;
             }
-            if (count < 1 || count > 4 || count == _charts.Count)
+            if (count < 1 || count > AnalysisCharts.MaxCharts || count == _charts.Count)
             {
                 return;
             }

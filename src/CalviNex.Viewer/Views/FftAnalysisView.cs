@@ -124,7 +124,7 @@ public partial class FftAnalysisView : UserControl, IAnalysisTab, IDisposable
         _loadingSettings = false;
         ShowSpanCount();
         lineSettings.ItemsSource = Enumerable.Range(1, 5).ToList();
-        axisSettings.ItemsSource = new[] { "Y-Left", "Y-Right" };
+        axisSettings.ItemsSource = new[] { SignalRow.AxisLeft, SignalRow.AxisRight };
         preprocessSettings.ItemsSource = Enum.GetValues(typeof(Preprocess));
         foreach (var setting in channel.Signals) _rows.Add(SignalRow.From(setting));
         Renumber();

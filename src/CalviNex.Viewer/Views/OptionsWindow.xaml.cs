@@ -25,7 +25,7 @@ namespace CalviNex.Viewer.Views
         internal static bool Edit(System.Windows.Window owner, SharedUiOptions shared, ViewerSettings viewer)
         {
             var window = new OptionsWindow { Owner = owner, _shared = shared, _viewer = viewer };
-            window.decimals.EditValue = Math.Max(0, Math.Min(10, viewer.ValueDecimals));
+            window.decimals.EditValue = Math.Max(0, Math.Min(SignalRow.MaxDecimals, viewer.ValueDecimals));
             var languages = (System.Collections.Generic.IList<LanguageChoice>)window.language.ItemsSource;
             window.language.SelectedItem = languages.FirstOrDefault(i => i.CultureName == shared.Language)
                                            ?? languages.FirstOrDefault();

@@ -245,7 +245,7 @@ namespace CalviNex.Viewer.Views
 
             return new SignalRow
             {
-                Chart = Math.Max(1, Math.Min(4, setting.Chart)),
+                Chart = Math.Max(1, Math.Min(AnalysisCharts.MaxCharts, setting.Chart)),
                 Signal = setting.ChannelKey ?? "",
                 Visible = setting.Visible,
                 Color = color,

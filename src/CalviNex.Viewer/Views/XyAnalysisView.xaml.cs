@@ -74,7 +74,7 @@ public partial class XyAnalysisView : UserControl, IAnalysisTab, IDisposable
         _reloadTimer.Tick += delegate { _reloadTimer.Stop(); ReloadAsync(); };
 
         lineSettings.ItemsSource = Enumerable.Range(1, 5).ToList();
-        axisSettings.ItemsSource = new[] { "Y-Left", "Y-Right" };
+        axisSettings.ItemsSource = new[] { SignalRow.AxisLeft, SignalRow.AxisRight };
 
         foreach (var saved in channel.XyPairs)
             _rows.Add(XyPairRow.From(saved));

@@ -15,7 +15,7 @@ namespace CalviNex.Viewer.Views
         private string _x = "";
         private string _y = "";
         private int _lineSize = 1;
-        private string _yAxis = "Y-Left";
+        private string _yAxis = SignalRow.AxisLeft;
         
         public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -27,7 +27,7 @@ namespace CalviNex.Viewer.Views
         public int LineSize { get => _lineSize; set => Set(ref _lineSize, value); }
         public string YAxis { get => _yAxis; set => Set(ref _yAxis, value); }
 
-        public bool IsRight => _yAxis == "Y-Right";
+        public bool IsRight => _yAxis == SignalRow.AxisRight;
 
         public XyPairSetting ToSetting() => new()
         {
@@ -48,7 +48,7 @@ namespace CalviNex.Viewer.Views
             {
                 XSignal = setting.XKey, YSignal = setting.YKey, Visible = setting.Visible, Color = c,
                 LineSize = Math.Max(1, Math.Min(5, setting.LineSize)),
-                YAxis = setting.RightAxis ? "Y-Right" : "Y-Left",
+                YAxis = setting.RightAxis ? SignalRow.AxisRight : SignalRow.AxisLeft,
             };
         }
 
