@@ -71,12 +71,12 @@ namespace CalviNex.Viewer.Views
             Slot s = SlotOf(chart);
             double v = s.End - s.Start;
             double c = (s.Start + s.End) / 2;
-            double oldC = CursorA, oldD = CursorB;
-            double d = System.Math.Abs(oldD - oldC) / 2;
+            double oldA = CursorA, oldB = CursorB;
+            double d = System.Math.Abs(oldB - oldA) / 2;
             if (!(d > 0) || d * 2 >= v)
                 d = v / 6;
             double a = c - d, b = c + d;
-            bool keepOrder = oldC <= oldD; // keep a as the cursor the user saw on the left
+            bool keepOrder = oldA <= oldB; // keep a as the cursor the user saw on the left
             foreach (Slot o in _slots)
                 o?.Cursors.Set(keepOrder ? a : b, keepOrder ? b : a);
         }

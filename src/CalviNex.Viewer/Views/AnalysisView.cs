@@ -384,7 +384,7 @@ namespace CalviNex.Viewer.Views
         {
             foreach (var chart in job.Charts)
             {
-                if (_jobs.TryGetValue(chart, out var job2) && ReferenceEquals(job2, job))
+                if (_jobs.TryGetValue(chart, out var current) && ReferenceEquals(current, job))
                 {
                     _jobs.Remove(chart);
                 }
@@ -920,9 +920,9 @@ namespace CalviNex.Viewer.Views
 
         private void OnCellValueChanged(object sender, CellValueChangedEventArgs e)
         {
-            var field = ((ColumnBase)((CellValueEventArgs)e).Column).FieldName;
+            var field = e.Column.FieldName;
             SaveSignals();
-            var row = (e as RowEventArgs)?.Row as SignalRow;
+            var row = e.Row as SignalRow;
             if (row == null)
             {
                 return;

@@ -196,7 +196,7 @@ public partial class FftAnalysisView : UserControl, IAnalysisTab, IDisposable
             keptStart = _range.TimeAt(_sourceStart).ToLocalTime();
             keptEnd = _range.TimeAt(_sourceEnd).ToLocalTime();
         }
-        bool fresh2 = _freshView;
+        bool freshView = _freshView;
         _freshView = false;
 
         ReplaceRange(opened);
@@ -226,7 +226,7 @@ public partial class FftAnalysisView : UserControl, IAnalysisTab, IDisposable
         _sourceStart = viewStart;
         _sourceEnd = viewEnd;
         _source.SetTimeWindow(viewStart, viewEnd - viewStart);
-        if (fresh2) _sourceFitPending = true; // first load: auto-fit to the data
+        if (freshView) _sourceFitPending = true; // first load: auto-fit to the data
 
         for (int i = 0; i < 2; i++)
         {

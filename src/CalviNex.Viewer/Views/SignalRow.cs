@@ -176,8 +176,7 @@ namespace CalviNex.Viewer.Views
 
         internal static SignalRow Placeholder(int chart)
         {
-            var row = new SignalRow {Chart = chart, IsPlaceholder = true, Visible = false};
-            return row;
+            return new SignalRow {Chart = chart, IsPlaceholder = true, Visible = false};
         }
 
         // The scan's own whole-range figures, once per channel. Stored separately so a display

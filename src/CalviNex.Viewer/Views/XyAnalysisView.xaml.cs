@@ -385,8 +385,8 @@ public partial class XyAnalysisView : UserControl, IAnalysisTab, IDisposable
         }
         if (fitRight && hasRight)
         {
-            Pad(yRightMin, yRightMax, out var yMin2, out var yMax2);
-            _chart.SetRightAxisLimits(yMin2, yMax2);
+            Pad(yRightMin, yRightMax, out var chartYRightMin, out var chartYRightMax);
+            _chart.SetRightAxisLimits(chartYRightMin, chartYRightMax);
             _fittedRight = true;
         }
     }
