@@ -9,17 +9,17 @@ using CalviNex.Core.Reading;
 
 namespace CalviNex.Viewer.Views
 {
-    // The picker's rows, and the one rule they share (§18.2). Kept apart from the window so the
+    // The picker's rows, and the one rule they share. Kept apart from the window so the
     // rule has a single answer, and so it can be tested without a window to hand.
     internal sealed class RecordList
     {
-        // Checked records on screen at once (SPEC §16.3.3). The record set may span any period;
+        // Checked records on screen at once. The record set may span any period;
         // the selection may not.
         internal static readonly TimeSpan MaxSpan = TimeSpan.FromDays(1);
         internal ObservableCollection<RecordRow> Rows { get; } = new ObservableCollection<RecordRow>();
         internal event EventHandler CheckedChanged;
 
-        // One node per calendar day, created as the records are read (SPEC §16.3.2). Order is the
+        // One node per calendar day, created as the records are read. Order is the
         // catalog's. Grouping anywhere else would have to be kept in step with it.
         private readonly Dictionary<DateTime, RecordDay> _days = new Dictionary<DateTime, RecordDay>();
         private bool _applying;
@@ -34,7 +34,7 @@ namespace CalviNex.Viewer.Views
             foreach (var file in catalog.Files)
             {
                 // Grouped by file start, a record is never lost: an entry that ran past midnight
-                // lives under the day it began (§18.2). The alternative, by timestamp, makes a
+                // lives under the day it began. The alternative, by timestamp, makes a
                 // day's total lie once any recording has crossed one.
                 var date = file.StartUtc.ToLocalTime().Date;
                 if (!_days.TryGetValue(date, out var day))
@@ -46,7 +46,7 @@ namespace CalviNex.Viewer.Views
                 Rows.Add(new RecordRow(this, file, day, Relative(prefix, file.Path)));
             }
 
-            // Prevalidated (§18.5). Checking in the order the folder was searched in and dropping
+            // Prevalidated. Checking in the order the folder was searched in and dropping
             // whatever then spans too far would make what comes back depend on that order. Taken
             // newest first instead, and only what still fits is kept.
             //
@@ -74,14 +74,14 @@ namespace CalviNex.Viewer.Views
 
         internal IEnumerable<RecordRow> Checked => Rows.Where(r => r.IsChecked);
 
-        // Sorted by start: the viewer reads it as an old-to-new series (SPEC §18.2).
+        // Sorted by start: the viewer reads it as an old-to-new series.
         internal IList<RecordedFile> CheckedFiles
             => Checked.Select(r => r.File).OrderBy(f => f.StartUtc).ToList();
 
         internal List<string> CheckedPaths
             => Checked.OrderBy(r => r.File.StartUtc).Select(r => r.RelativePath).ToList();
 
-        // The one-line check (§18.2). While nothing is checked it says so.
+        // The one-line check. While nothing is checked it says so.
         internal string Summary
         {
             get
@@ -102,7 +102,7 @@ namespace CalviNex.Viewer.Views
             }
         }
 
-        // — gestures (SPEC §18.2) —
+        // — gestures —
 
         internal void OnRowChecked(RecordRow row, bool value)
         {
@@ -120,7 +120,7 @@ namespace CalviNex.Viewer.Views
             Changed();
         }
 
-        // Checks or clears a whole day, but only checks it if it still fits on screen together (§18.2).
+        // Checks or clears a whole day, but only checks it if it still fits on screen together.
         // The test is the same one Refresh reports its state from, so the test and the display
         // cannot disagree.
         internal void OnDayChecked(RecordDay day, bool value)
@@ -149,9 +149,9 @@ namespace CalviNex.Viewer.Views
 
         // — validity —
 
-        // Recomputed whenever the checks change (SPEC §18.5). Taken onto the rows, never computed
+        // Recomputed whenever the checks change. Taken onto the rows, never computed
         // in the setter: the picker reads it back while its own checkbox is still mid-toggle, so
-        // a computation in there answers on the old state (§18.2).
+        // a computation in there answers on the old state.
         private void Refresh()
         {
             var checkedRows = Checked.ToList();
@@ -169,14 +169,14 @@ namespace CalviNex.Viewer.Views
                 var mine = rows.Count(r => r.IsChecked);
 
                 // A header whose records cannot join the selection together is disabled - the
-                // same judgement a record gets, applied to the group (§18.2).
+                // same judgement a record gets, applied to the group.
                 day.SetState(
                     mine == 0 ? (bool?)false : (mine == rows.Count ? (bool?)true : null),
                     mine > 0 || Fits(checkedRows.Concat(rows)));
             }
         }
 
-        // The recordings together span at most MaxSpan (SPEC §18.2).
+        // The recordings together span at most MaxSpan.
         private static bool Fits(IEnumerable<RecordRow> rows)
         {
             var checkedRows = rows.ToList();
@@ -194,8 +194,8 @@ namespace CalviNex.Viewer.Views
 
         // Folder root with exactly one trailing separator - and this is all it means: it is
         // compared as text against the start of a path, which is sufficient only because the
-        // root has been through Path.GetFullPath and Windows path text is case-insensitive
-        // (SPEC §18.2). Never use it for any other comparison such as testing an exact path -
+        // root has been through Path.GetFullPath and Windows path text is case-insensitive.
+        // Never use it for any other comparison such as testing an exact path -
         // StartsWith("C:\Log") is true for "C:\Logbook".
         private static string Prefix(string root)
         {

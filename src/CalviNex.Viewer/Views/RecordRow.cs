@@ -10,7 +10,7 @@ using CalviNex.Core.Reading;
 
 namespace CalviNex.Viewer.Views
 {
-    // One day's heading. Its check is the recordings beneath it, taken as one (SPEC §18.2).
+    // One day's heading. Its check is the recordings beneath it, taken as one.
     // Three states, because a day can be part-checked.
     public sealed class RecordDay : INotifyPropertyChanged
     {
@@ -35,7 +35,7 @@ namespace CalviNex.Viewer.Views
             _owner.OnDayChecked(this, _isChecked != true);
         }
 
-        // Disabled when none of its recordings may join the selection (§18.2). Without this the
+        // Disabled when none of its recordings may join the selection. Without this the
         // header stays active, a click there does nothing, and the asymmetry with a single
         // record is exactly what the spec forbids: one gesture, one outcome, at every level.
         public bool CanCheck => _canCheck;
@@ -54,7 +54,7 @@ namespace CalviNex.Viewer.Views
         }
     }
 
-    // A day heading shows its header, a recording its checkbox and times (SPEC §18.2).
+    // A day heading shows its header, a recording its checkbox and times.
     public sealed class RecordDayConverter : System.Windows.Data.IValueConverter
     {
         internal Func<string, RecordDay> Lookup { get; set; }
@@ -66,7 +66,7 @@ namespace CalviNex.Viewer.Views
                 return day;
             }
 
-            // A detached clone names its day by text only (Ch 21.2); resolved back against the
+            // A detached clone names its day by text only; resolved back against the
             // real layout's own days.
             return value is string text && Lookup != null ? Lookup(text) : null;
         }
@@ -78,8 +78,7 @@ namespace CalviNex.Viewer.Views
     }
 
     // One recording in the picker. Checking goes through here rather than the checkbox acting
-    // on its own, because whether a row may be checked depends on every other row checked
-    // (SPEC §18.2).
+    // on its own, because whether a row may be checked depends on every other row checked.
     public sealed class RecordRow : INotifyPropertyChanged
     {
         private readonly RecordList _owner;
@@ -135,7 +134,7 @@ namespace CalviNex.Viewer.Views
 
         public string TimeText
         {
-            // Shown in this machine's time (Ch 15.5, §18.2).
+            // Shown in this machine's time.
             get
             {
                 var start = File.StartUtc.ToLocalTime();
@@ -148,7 +147,7 @@ namespace CalviNex.Viewer.Views
 
         public string SizeText => Size(File.Bytes);
 
-        // Shown on the file name (SPEC §18.2).
+        // Shown on the file name.
         public string ToolTipText
         {
             get

@@ -13,7 +13,7 @@ namespace CalviNex.Viewer.Views
     {
          private int _number;
         // The chart number is part of each channel setting rather than deduced from which list
-        // holds it (SPEC §7.2.1). A channel lives in exactly one list, but what the row knows of
+        // holds it. A channel lives in exactly one list, but what the row knows of
         // itself is the authority - the value round-trips unchanged into the next layout file, so
         // a rendering can never silently move Chart 2's channels to Chart 1.
         private int _chart = 1;
@@ -28,12 +28,12 @@ namespace CalviNex.Viewer.Views
         private string _peakHz = "-", _peak = "-";
 
         // Full precision on purpose, kept beside the display strings above - those change with
-        // the display setting, this does not (§19.2).
+        // the display setting, this does not.
         public double LastMin { get; private set; } = double.NaN;
         public double LastMax { get; private set; } = double.NaN;
         private Preprocess _preprocess;
 
-        // The axis names the chart uses (SPEC §12.3 and §16.2).
+        // The axis names the chart uses.
         public const string AxisLeft = "Y-Left";
         public const string AxisRight = "Y-Right";
 
@@ -81,14 +81,14 @@ namespace CalviNex.Viewer.Views
             set => Set(ref _yAxis, value);
         }
 
-        // Whole-record preprocess recipe (SPEC §16.2).
+        // Whole-record preprocess recipe.
         public Preprocess Preprocess
         {
             get => _preprocess;
             set => Set(ref _preprocess, value);
         }
 
-        // Whole-record values, shown in the table (SPEC §8.12).
+        // Whole-record values, shown in the table.
         public string PeakHz
         {
             get => _peakHz;
@@ -102,7 +102,7 @@ namespace CalviNex.Viewer.Views
         }
 
         // The two come together, or not at all - a first bin and its value, or a dash and a
-        // dash (SPEC §16.2).
+        // dash.
         public void SetPeak(double hz, double value)
         {
             PeakHz = Text(hz);
@@ -115,7 +115,7 @@ namespace CalviNex.Viewer.Views
             Peak = "-";
         }
 
-        // Displayed channel values (SPEC §16.2) - the same numbers the header reads when the
+        // Displayed channel values - the same numbers the header reads when the
         // cursor moves, so a row and the header can never disagree.
         public string Min
         {
@@ -165,7 +165,7 @@ namespace CalviNex.Viewer.Views
             private set => Set(ref _spanAvg, value);
         }
 
-        // A row plots against the right axis exactly when the toggle says so (SPEC §16.2, §16.3).
+        // A row plots against the right axis exactly when the toggle says so.
         public bool IsRight => _yAxis == AxisRight;
 
         public bool IsPlaceholder { get; private set; }
@@ -180,7 +180,7 @@ namespace CalviNex.Viewer.Views
         }
 
         // The scan's own whole-range figures, once per channel. Stored separately so a display
-        // rounding never becomes the value the chart compares (SPEC §19.2).
+        // rounding never becomes the value the chart compares.
         public void SetStats(ChannelStats stats)
         {
             LastMin = stats.Min;
@@ -213,7 +213,7 @@ namespace CalviNex.Viewer.Views
         }
 
         // Back to the persisted shape, and from it - the row is its own clone, so a setting cannot
-        // escape into a live variable (SPEC §3.9).
+        // escape into a live variable.
         public SignalSetting ToSetting()
         {
             return new SignalSetting
@@ -238,7 +238,7 @@ namespace CalviNex.Viewer.Views
             }
             catch (FormatException)
             {
-                // A broken file still opens (SPEC §15.6).
+                // A broken file still opens.
                 color = Colors.DodgerBlue;
             }
 
@@ -254,7 +254,7 @@ namespace CalviNex.Viewer.Views
             };
         }
 
-        // Rows report through here (Ch 16.6) so the table owns how many digits are shown.
+        // Rows report through here so the table owns how many digits are shown.
         internal const int MaxDecimals = 10;
         internal const int DefaultDecimals = 5;
 
@@ -266,7 +266,7 @@ namespace CalviNex.Viewer.Views
 
         private static string _format = Format(DefaultDecimals); // the default until the layout says otherwise
 
-        // Up to the set number of decimals, invariant culture (SPEC §15.4).
+        // Up to the set number of decimals, invariant culture.
         internal static string Text(double value)
         {
             if (double.IsNaN(value) || double.IsInfinity(value))
@@ -274,7 +274,7 @@ namespace CalviNex.Viewer.Views
                 return "-";
             }
 
-            // "0" rather than "-0" for a tiny negative: readers take it for being negative (SPEC §19.2).
+            // "0" rather than "-0" for a tiny negative: readers take it for being negative.
             var text = value.ToString(_format, CultureInfo.InvariantCulture);
             return text == "-0" ? "0" : text;
         }
