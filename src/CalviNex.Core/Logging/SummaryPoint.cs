@@ -2,8 +2,8 @@ using System;
 
 namespace CalviNex.Core.Logging
 {
-    /// <summary>One time-bucketed chunk of the per-array summary for range reads
-    /// (adaptive displays can reduce reads over a range to min/max/mean buckets).</summary>
+    /// <summary>One time-bucketed chunk of the per-array summary for range reads (DESIGN.md
+    /// §10.4: adaptive displays can reduce reads over a range to min/max/mean buckets).</summary>
     public struct SummaryPoint
     {
         public DateTime Utc;
